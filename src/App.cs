@@ -166,5 +166,6 @@ namespace WorkTime
         internal static string DegreeOfRotationBack;
         internal static bool NoChangeRotation = false;
         internal static bool FirstStart = true;
+        internal static bool IsLoginPageShow;
     }
 }

@@ -1667,6 +1667,7 @@ namespace WorkTime.Fragments
 			App.Latitude = 0;
 			GetLocation(20);
 			FillListview();
+			TimesToList();
 		}
 
 		private void scan()

@@ -452,7 +452,7 @@ namespace WorkTime.Fragments
 
             if (UsersEditTextListUsers.Text != "")
             {
-                foreach (string value in UsersEditTextListUsers.Text.Split("\n"))
+                foreach (string value in UsersEditTextListUsers.Text.Split('\n'))
                 {
                     if (value.Trim() != "")
                         AddUserToList(value);
