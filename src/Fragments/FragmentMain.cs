@@ -430,7 +430,7 @@ namespace WorkTime.Fragments
 			TableItemHistory row = HistoryAdapter.items[e.Position];
 			try
 			{
-				DateTime dt = DateTime.Parse(row.CheckTime);
+				DateTime dt = DateTime.ParseExact(row.CheckTime, "dd.MM.yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture);
 
 				if ((DateTime.Now - dt).TotalSeconds > 60)
 				{

@@ -272,8 +272,8 @@ namespace WorkTime.Fragments
 			{
 				string MessageSubject = System.Guid.NewGuid().ToString();
 				MimeMessage message = new MimeMessage();
-				message.From.Add(new MailboxAddress(SourceEmail));
-				message.To.Add(new MailboxAddress(SourceEmail));
+				message.From.Add(MailboxAddress.Parse(SourceEmail));
+				message.To.Add(MailboxAddress.Parse(SourceEmail));
 				message.Subject = GetString(Resource.String.MTest) + " (" + App.DeviceName + ") - " + GetString(Resource.String.MLetter) + " - " + MessageSubject;
 				var bodybuilder = new BodyBuilder();
 				bodybuilder.HtmlBody = "";
