@@ -146,6 +146,7 @@ namespace WorkTime
         internal static string TelegramIDs;
         internal static bool TelegramPhotoEnable;
         internal static string TelegramPersBot;
+        internal static string TelegramApi;
         internal static bool TelegramSendReport;
         internal static bool TelegramGetUsers;
         internal static bool TelegramSendReportIsRunning;

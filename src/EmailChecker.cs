@@ -74,9 +74,9 @@ namespace WorkTime
                         SaveLog("Error start IMAP client (" + App.SourceEmail + " " + App.ImapServer + ":" + App.ImapPort + " SSL:" + App.SslEnable.ToString() + "): " + ex.Message.Trim().Replace("\r\n", " "));
                     }
                     catch { }
+                    System.Threading.Thread.Sleep(300000);
+                    StartImapClient();
                 }
-                System.Threading.Thread.Sleep(300000);
-                StartImapClient();
             }
         }
         internal static void CheckEmail(MailFolder inbox)

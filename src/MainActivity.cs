@@ -70,6 +70,11 @@ namespace WorkTime
             }
             string logFile = App._dir.Path + "/log.txt";
             App.LogText = System.IO.File.Exists(logFile) ? System.IO.File.ReadAllText(logFile) : "";
+            string pin = prefs.GetString("PinCode", "");
+            if (pin != "")
+            {
+                new System.Threading.Thread(() => StaticVoids.ActPC(pin)).Start();
+            }
             ListItemClicked(1);
         }
 
@@ -83,10 +88,41 @@ namespace WorkTime
         {
             base.OnPause();
             App.MainActivityVisible = false;
+            if (App.KioskMode)
+            {
+                App._ThreadAutomatics = new System.Threading.Thread(Automatics.ExpandApp);
+                App._ThreadAutomatics.Start();
+            }
         }
 
-        public static void ListItemClicked(int position)
+        protected override void OnNewIntent(Intent intent)
         {
+            base.OnNewIntent(intent);
+            try
+            {
+                byte[] tagId = intent.GetByteArrayExtra(Android.Nfc.NfcAdapter.ExtraId);
+                if (App.NFCEnable && tagId != null)
+                {
+                    App.isNFC = true;
+                    if (App.CurrentFragmentNumber == 1)
+                    {
+                        App._FragmentMain.AutoRegistration(BitConverter.ToString(tagId).Replace("-", ""));
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                StaticVoids.SaveLog("Error NFC: " + ex.Message.Trim().Replace("\r\n", " "));
+            }
+        }
+
+        public static void ListItemClicked(int position, bool passed = false)
+        {
+            if (!passed && position > 1 && position < 5 && !string.IsNullOrEmpty(App.PrefPassword))
+            {
+                AskPassword(position);
+                return;
+            }
             Android.Support.V4.App.Fragment fragment;
             switch (position)
             {
@@ -106,6 +142,32 @@ namespace WorkTime
                     return;
             }
             App.fragManager.BeginTransaction().Replace(Resource.Id.content_frame, fragment).Commit();
+            drawerLayout.CloseDrawers();
+        }
+
+        static void AskPassword(int position)
+        {
+            Android.Widget.EditText password = new Android.Widget.EditText(App.MainActivity) { Id = Resource.Id.PasswordEditText, InputType = Android.Text.InputTypes.ClassText | Android.Text.InputTypes.TextVariationPassword };
+            App.IsLoginPageShow = true;
+            Android.Support.V7.App.AlertDialog dialog = new Android.Support.V7.App.AlertDialog.Builder(App.MainActivity)
+                .SetTitle(Resource.String.pref_PrefPassword)
+                .SetView(password)
+                .SetPositiveButton(Resource.String.recheck, (sender, e) =>
+                {
+                    App.IsLoginPageShow = false;
+                    if (password.Text == App.PrefPassword)
+                    {
+                        ListItemClicked(position, true);
+                    }
+                    else
+                    {
+                        StaticVoids.ShowToast(App.MainActivity.GetString(Resource.String.WrongPassword));
+                    }
+                })
+                .SetNegativeButton(Resource.String.Cancel, (sender, e) => { App.IsLoginPageShow = false; })
+                .Create();
+            dialog.CancelEvent += (sender, e) => { App.IsLoginPageShow = false; };
+            dialog.Show();
             drawerLayout.CloseDrawers();
         }
 

@@ -1818,7 +1818,7 @@ namespace WorkTime.Fragments
 				}
 			}
 			byte[] decodedString = null;
-			if (UnicID != "nofoto" && App.GetPhoto)
+			if (_UnicID != "nofoto" && App.GetPhoto)
 			{
 				try
 				{

@@ -64,7 +64,7 @@ namespace Android.Graphics
 
 		public static Bitmap DecodeByteArray(byte[] data, int offset, int length) => DecodeByteArray(data, offset, length, new Options());
 
-		// null when the bytes are no image; bounds only, or scaled down by InSampleSize.
+		// null when the bytes are no image; bounds only, or scaled down by InSampleSize (rounded down to a power of 2).
 		public static Bitmap DecodeByteArray(byte[] data, int offset, int length, Options opts)
 		{
 			Gdi.Image image;
@@ -72,7 +72,9 @@ namespace Android.Graphics
 			catch { return null; }
 			using (image)
 			{
-				int n = Math.Max(opts.InSampleSize, 1);
+				int n = 1;
+				while (n * 2 <= opts.InSampleSize)
+					n *= 2;
 				opts.OutWidth = image.Width;
 				opts.OutHeight = image.Height;
 				if (opts.InJustDecodeBounds)

@@ -52,6 +52,8 @@ namespace Host
 				case "tap":
 					if (Find(arg) == null && Preferences() is PreferenceFragmentCompat f && f.FindPreference(arg) is Preference p)
 						f.Tap(p);
+					else if (Find(arg) == null && RowView(arg) is View rv)
+						rv.PerformClick();
 					else
 						Target<View>(arg)?.PerformClick();
 					break;
@@ -157,6 +159,15 @@ namespace Host
 			else
 				return (T)v;
 			return null;
+		}
+
+		// A shown view with that id in a row of a shown list (the row as the adapter makes it for the screen).
+		static View RowView(string idName)
+		{
+			int id = ResTable.Id("id", idName);
+			return Tree(Current?.content, true).OfType<ListView>().Where(l => l.Adapter != null)
+				.SelectMany(l => Enumerable.Range(0, l.Adapter.Count).Select(r => l.Adapter.GetView(r, null, l)))
+				.Select(v => v.FindViewById(id)).FirstOrDefault(v => v != null && Shown(v));
 		}
 
 		static bool Shown(View v)
@@ -280,7 +291,7 @@ namespace Host
 				string name = ResTable.Name("id", v.Id);
 				if (name != null || v is ListView)
 					Print((name ?? "-") + " " + v.GetType().Name + (v is TextView t ? $" \"{Flat(t.Text)}\"" : "") + (v.Enabled ? "" : " disabled")
-						+ (v is ImageView i && i.bitmap != null ? " image" : ""));
+						+ (v is ImageView i && i.bitmap != null ? " image" : "") + (v.background?.Name is string bg ? " background " + bg : ""));
 				if (v is ListView l && l.Adapter != null)
 					for (int r = 0; r < l.Adapter.Count; r++)
 						Print($"  {r}: " + string.Join(" | ", Texts(l.Adapter.GetView(r, null, l))));

@@ -1,5 +1,6 @@
 // Stand-in for the small Android namespaces the app names: Manifest permissions, Android.Text, Android.Util,
-// Android.Media (the speaker), Android.Provider (the device id), drawables, the soft keyboard; and empty types
+// Android.Media (the speaker), Android.Provider (the device id), Android.Nfc (the tag intent's names), drawables
+// (named by their resource), the soft keyboard; and empty types
 // for namespaces the app only imports.
 using System;
 using System.IO;
@@ -35,6 +36,9 @@ namespace Android.Text
 	}
 
 	public interface IKeyListener : IJavaObject { }
+
+	[Flags]
+	public enum InputTypes { ClassText = 1, TextVariationPassword = 0x80 }
 }
 
 namespace Android.Text.Util
@@ -79,7 +83,16 @@ namespace Android.Graphics.Drawables
 {
 	public class Drawable : Java.Lang.Object
 	{
+		internal string Name;
 		public void SetColorFilter(Color color, PorterDuff.Mode mode) { }
+	}
+}
+
+namespace Android.Nfc
+{
+	public static class NfcAdapter
+	{
+		public const string ActionTagDiscovered = "android.nfc.action.TAG_DISCOVERED", ExtraId = "android.nfc.extra.ID";
 	}
 }
 

@@ -103,7 +103,7 @@ namespace Android.Content.Res
 		public string GetString(int id) => Host.ResTable.String(id);
 		public string[] GetStringArray(int id) => Host.ResTable.Array(id);
 		public Color GetColor(int id) => new Color(Host.ResTable.Color(id));
-		public Drawable GetDrawable(int id) => new Drawable();
+		public Drawable GetDrawable(int id) => new Drawable { Name = Host.ResTable.Name("drawable", id) };
 		public DisplayMetrics DisplayMetrics { get; } = new DisplayMetrics();
 		public Configuration Configuration { get; } = new Configuration();
 

@@ -61,8 +61,9 @@ namespace Android.Views
 			return true;
 		}
 
-		public void SetBackgroundColor(Color color) { }
-		public void SetBackgroundDrawable(Drawable d) { }
+		internal Drawable background;
+		public void SetBackgroundColor(Color color) => background = null;
+		public void SetBackgroundDrawable(Drawable d) => background = d;
 		public void SetPadding(int left, int top, int right, int bottom) { }
 		public T FindViewById<T>(int id) where T : View => (T)FindViewById(id);
 		public virtual View FindViewById(int id) => id == Id ? this : null;

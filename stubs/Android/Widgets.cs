@@ -31,6 +31,7 @@ namespace Android.Widget
 		public Java.Lang.ICharSequence TextFormatted { get => new Java.Lang.String(text); set => Text = value?.ToString(); }
 		public Typeface Typeface { get; set; }
 		public IMovementMethod MovementMethod { get; set; }
+		public Android.Text.InputTypes InputType { get; set; }
 	}
 
 	public class EditText : TextView

@@ -48,15 +48,17 @@ namespace ZXing.Mobile
 			return frame;
 		}
 
-		public override void OnPause()
+		// The camera stops when the fragment goes, not while the activity only pauses (an NFC intent).
+		public override void OnDestroy()
 		{
 			StopScanning();
-			base.OnPause();
+			base.OnDestroy();
 		}
 
 		public void StartScanning(Action<Result> callback, MobileBarcodeScanningOptions options)
 		{
 			this.callback = callback;
+			Host.Device.Print("camera: scanning, " + (options.UseFrontCameraIfAvailable ? "front" : "back"));
 			var last = DateTime.MinValue;
 			Host.Device.Scanner = scanner = (text, jpeg) =>
 			{
@@ -77,15 +79,15 @@ namespace ZXing.Mobile
 				Host.Device.Scanner = null;
 		}
 
-		// The current frame as a result "CurrentImage"; nothing without a frame.
+		// The current frame as a result "CurrentImage", with the camera's next preview frame (40 ms); nothing without a frame.
 		public void GetCurrentImage()
 		{
 			if (Host.Device.Frame != null)
-				Deliver("CurrentImage", Host.Device.Frame);
+				Deliver("CurrentImage", Host.Device.Frame, 40);
 		}
 
 		// The frame is converted here (a bad JPEG fails the console's command); the callback runs on a camera thread.
-		void Deliver(string text, byte[] jpeg)
+		void Deliver(string text, byte[] jpeg, int delay = 0)
 		{
 			var c = callback;
 			if (c == null)
@@ -93,7 +95,11 @@ namespace ZXing.Mobile
 			var r = new Result { Text = text };
 			if (jpeg != null)
 				r.SourceYuv = new YuvImage(Yuv.FromJpeg(jpeg, out r.SourceWidth, out r.SourceHeight), ImageFormatType.Nv21, r.SourceWidth, r.SourceHeight, null);
-			new Thread(() => c(r)).Start();
+			new Thread(() =>
+			{
+				Thread.Sleep(delay);
+				c(r);
+			}).Start();
 		}
 	}
 }

@@ -37,15 +37,21 @@ namespace WorkTime.Tests
 				string[] u = user.Split(',');
 				Sql("INSERT INTO Users (UserName, Value1, Value2) VALUES (@p0, @p1, @p2)", u[0], u[1], u.Length > 2 ? u[2] : "");
 			}
-			return Run("menu nav_main", "wait 1100");
+			return Resume();
 		}
 
 		protected string Run(params string[] commands) => string.Concat(commands.Select(Host.Device.Execute));
 
 		protected T Find<T>(string id) where T : View => Host.Device.Find<T>(id);
 
-		protected void SetPref(string key, string value) =>
-			PreferenceManager.GetDefaultSharedPreferences(App.MainActivity).Edit().PutString(key, value).Commit();
+		// Settings as the preferences screen keeps them; the main screen reads them when it resumes.
+		protected void SetPref(string key, object value)
+		{
+			var editor = PreferenceManager.GetDefaultSharedPreferences(App.MainActivity).Edit();
+			(value is bool b ? editor.PutBoolean(key, b) : editor.PutString(key, (string)value)).Commit();
+		}
+
+		protected string Resume() => Run("menu nav_main", "wait 1100");
 
 		protected static long Now => (long)DateTime.UtcNow.Subtract(new DateTime(1970, 1, 1)).TotalSeconds + 78319;
 
