@@ -441,7 +441,6 @@ namespace WorkTime
             }
         }
 
-        // E-mail: issue "E-mail reports".
         public static void SendEmail(MemoryStream report, string messageId, string to, string subject, string body, string fileName)
         {
             try
@@ -518,7 +517,7 @@ namespace WorkTime
             return users.Count;
         }
 
-        // FTP: issue "FTP and network folder". Loads fileName (users.xls) from FTPaddress or NetworkFolder into Users.
+        // Loads fileName (users.xls) from FTPaddress or NetworkFolder into Users.
         public static void FTPLoadVoid(string fileName)
         {
             bool folder = App.FTPOrFolder == "2";
@@ -560,7 +559,6 @@ namespace WorkTime
             }
         }
 
-        // Telegram: issue "Telegram".
         public static void SendToTelegram(string name, string time, int exactTime, string whoTake, byte[] photo, bool isIn, string chatId, string gps)
         {
             if (!App.TelegramEnable)

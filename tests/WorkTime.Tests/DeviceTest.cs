@@ -24,12 +24,18 @@ namespace WorkTime.Tests
 			App.UCount = 0;
 		}
 
-		// Every permission granted, so MainActivity opens at once; the main screen shows after its 1 s start.
-		protected string StartMain(params string[] users)
+		// Every permission granted, so MainActivity opens at once.
+		protected string Boot()
 		{
 			Directory.CreateDirectory(Path.Combine(Folder, "data"));
 			File.WriteAllLines(Path.Combine(Folder, "data", "permissions"), App.PERMISSIONS_STORAGE.Concat(App.PERMISSIONS_CAMERA).Concat(App.PERMISSIONS_LOCATION));
-			string output = Host.Device.Start(Folder) + Run("wait 1100");
+			return Host.Device.Start(Folder);
+		}
+
+		// The main screen shows after its 1 s start.
+		protected string StartMain(params string[] users)
+		{
+			string output = Boot() + Run("wait 1100");
 			if (users.Length == 0)
 				return output;
 			foreach (string user in users)

@@ -12,9 +12,7 @@ namespace WorkTime.Tests
 		// Settings (key, value pairs) set before the main screen's first start is done, then Ann Lee (code 1) and Bob (code 0A1B2C) on it.
 		void Start(params object[] prefs)
 		{
-			Directory.CreateDirectory(Path.Combine(Folder, "data"));
-			File.WriteAllLines(Path.Combine(Folder, "data", "permissions"), App.PERMISSIONS_STORAGE.Concat(App.PERMISSIONS_CAMERA).Concat(App.PERMISSIONS_LOCATION));
-			Host.Device.Start(Folder);
+			Boot();
 			for (int i = 0; i < prefs.Length; i += 2)
 				SetPref((string)prefs[i], prefs[i + 1]);
 			Sql("INSERT INTO Users (UserName, Value1, Value2) VALUES ('Ann Lee', '1', ''), ('Bob', '0A1B2C', '')");
@@ -110,6 +108,14 @@ namespace WorkTime.Tests
 			Start("SoundEnable", true, "INVoice", "Hi @Name2 @Name1 (@Name)");
 			Assert.Contains("speech: Hi Lee Ann (Ann Lee)", Run("item listViewWorkers 0", "tap buttonIN"));
 			Assert.Contains("speaker: beep1.mp3", Run("tap buttonOUT"));
+		}
+
+		[Fact]
+		public void KioskModeBringsTheMainScreenBack()
+		{
+			Start("KioskMode", true);
+			Assert.Contains("activity: MainActivity", Run("back", "wait 1500"));
+			App.KioskMode = false;
 		}
 	}
 }
