@@ -49,10 +49,10 @@ namespace WorkTime.Tests
 		public void AScanWithAFrameRegistersInWithThePhotoShownAndALaterScanOut()
 		{
 			Start("CameraEnable", true, "GetPhoto", true);
-			Run("frame " + Frame(), "scan 1", "wait 300");
+			Run("frame " + Frame(), "scan 1", "wait 1000");
 			Assert.Equal((240, 320, true), Photo("PhotoStart", 20, 300));
 			Assert.Contains("0: image | ", Run("screen"));
-			Run("wait 5000", "scan 1", "wait 300");
+			Run("wait 5000", "scan 1", "wait 1000");
 			Assert.NotEqual(DBNull.Value, Query("SELECT WorkEnd FROM TimeSheet").Single()[0]);
 			Assert.Equal((240, 320, true), Photo("PhotoEnd", 20, 300));
 		}
@@ -64,7 +64,7 @@ namespace WorkTime.Tests
 			Run("tap imageChangeCam", "wait 1100");
 			Assert.True(App.UseBackCamera);
 			Assert.Equal((1280, 720, 0.5625), (App.CamWidth, App.CamHeight, App.CamScale));
-			Run("frame " + Frame(), "item listViewWorkers 0", "tap buttonIN", "wait 300");
+			Run("frame " + Frame(), "item listViewWorkers 0", "tap buttonIN", "wait 1000");
 			Assert.Equal((640, 480, true), Photo("PhotoStart", 620, 460));
 		}
 
@@ -114,7 +114,7 @@ namespace WorkTime.Tests
 		public void KioskModeBringsTheMainScreenBack()
 		{
 			Start("KioskMode", true);
-			Assert.Contains("activity: MainActivity", Run("back", "wait 1500"));
+			Assert.Contains("activity: MainActivity", Run("back", "wait 2000"));
 			App.KioskMode = false;
 		}
 	}

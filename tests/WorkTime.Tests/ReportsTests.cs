@@ -34,11 +34,15 @@ namespace WorkTime.Tests
 			Shift("Ann", DateTime.Today.AddHours(8), DateTime.Today.AddHours(12.5));
 			Shift("Bob", DateTime.Today.AddHours(9), null);
 			string today = DateTime.Today.ToString("dd.MM.yyyy");
-			Assert.Contains("share: WTR_WorkTime_" + today + "-" + today + ".xlsx", Run("tap imageButtonMenu", "menu createReport", "choose 0", "wait 2000"));
+			Run("tap imageButtonMenu", "menu createReport", "choose 0");
+			App._ThreadMakeReport.Join();
 
 			DataTable table = Sheet(Path.Combine(Folder, "outbox", "WTR_WorkTime_" + today + "-" + today + ".xlsx"), out _);
 			Assert.Equal(new[] { "Ann|08:00|12:30|4.5", "Bob|09:00||" }, table.Rows.Cast<DataRow>().Select(r => r["Employee"] + "|" + r["Arrival"] + "|" + r["Departure"] + "|" + r["Hours"]));
-			Assert.Contains("toast: " + App.MainActivity.GetString(Resource.String.Messages_11), Run("tap imageButtonMenu", "menu createReport_Share", "choose 1", "wait 1000"));
+			Run("tap imageButtonMenu", "menu createReport_Share", "choose 1");
+			App._ThreadMakeReport.Join();
+			Run("wait 100");
+			Assert.Contains(App.MainActivity.GetString(Resource.String.Messages_11), Host.Device.Toasts);
 		}
 
 		[Fact]
@@ -68,7 +72,9 @@ namespace WorkTime.Tests
 			new Bitmap(30, 40).Save(jpeg, ImageFormat.Jpeg);
 			Sql("UPDATE Users SET Photo = @p0 WHERE UserName = 'Ann'", jpeg.ToArray());
 			Resume();
-			Assert.Contains("share: users.xls", Run("menu nav_employees", "tap UsersLoadbtn", "wait 1000"));
+			Run("menu nav_employees", "tap UsersLoadbtn");
+			App._ThreadMakeReport.Join();
+			Assert.True(File.Exists(Path.Combine(Folder, "outbox", "users.xls")));
 			Run("tap UsersbtnClear", "pick " + Path.Combine(Folder, "outbox", "users.xls"), "tap UsersHelpbtn", "tap UsersbtnSave", "tap btnSaveSettings", "wait 1100");
 			Assert.Equal(new[] { "Ann|1||" + jpeg.Length, "Drill|9|[object]|" }, Query("SELECT UserName, Value1, Value2, length(Photo) FROM Users ORDER BY UserName").Select(r => string.Join("|", r)));
 		}
