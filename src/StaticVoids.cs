@@ -107,13 +107,7 @@ namespace WorkTime
                 App._ThreadLoadUsers = new Thread(() =>
                 {
                     FTPLoadVoid("users.xls");
-                    App.MainActivity.RunOnUiThread(() =>
-                    {
-                        if (App.CurrentFragmentNumber == 1 && !App.IsLoginPageShow)
-                        {
-                            App._FragmentMain.OnResumeVoid(false, false);
-                        }
-                    });
+                    ShowLoadedUsers();
                 });
                 App._ThreadLoadUsers.Start();
             }
@@ -125,15 +119,21 @@ namespace WorkTime
                 App.WTSTimerLoadUsers = App.WTSEnable && App.WTSUserLoad ? new Timer(x =>
                 {
                     WTSLoadVoid("users.xls");
-                    App.MainActivity.RunOnUiThread(() =>
-                    {
-                        if (App.CurrentFragmentNumber == 1 && !App.IsLoginPageShow)
-                        {
-                            App._FragmentMain.OnResumeVoid(false, false);
-                        }
-                    });
+                    ShowLoadedUsers();
                 }, null, 300000, 300000) : null;
             }
+        }
+
+        // The main screen, when it shows, reads the employees that a load put into Users.
+        static void ShowLoadedUsers()
+        {
+            App.MainActivity.RunOnUiThread(() =>
+            {
+                if (App.CurrentFragmentNumber == 1 && !App.IsLoginPageShow)
+                {
+                    App._FragmentMain.OnResumeVoid(false, false);
+                }
+            });
         }
 
         public static void SaveLog(string text)
@@ -628,13 +628,7 @@ namespace WorkTime
                                 RootTelegramFile file = Newtonsoft.Json.JsonConvert.DeserializeObject<RootTelegramFile>(client.DownloadString(TelegramUrl("/bot") + "getFile?file_id=" + Uri.EscapeDataString(message.document.file_id)));
                                 answer = App.MainActivity.GetString(Resource.String.Notification_SaveSettings) + ": " + LoadUsers(new MemoryStream(client.DownloadData(TelegramUrl("/file/bot") + file.result.file_path)));
                             }
-                            App.MainActivity.RunOnUiThread(() =>
-                            {
-                                if (App.CurrentFragmentNumber == 1 && !App.IsLoginPageShow)
-                                {
-                                    App._FragmentMain.OnResumeVoid(false, false);
-                                }
-                            });
+                            ShowLoadedUsers();
                         }
                         catch (Exception ex)
                         {
