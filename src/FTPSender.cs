@@ -25,8 +25,10 @@ namespace WorkTime
     public static class FTPSender
     {
         static string destinationFile;
+        static readonly object FtpLock = new object();
         internal static void FtpSend()
         {
+            lock (FtpLock)
             try
             {
                 string user = App.FTPuser;

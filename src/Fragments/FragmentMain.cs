@@ -1571,6 +1571,9 @@ namespace WorkTime.Fragments
 			App.scanFragment.UseCustomOverlayView = true;
 			View customOverlayView = LayoutInflater.FromContext(Activity).Inflate(Resource.Layout.scanner_overlay, null);
 			App.scanFragment.CustomOverlayView = customOverlayView;
+			ChildFragmentManager.BeginTransaction().Replace(Resource.Id.camera_preview, App.scanFragment).Commit();
+			ChildFragmentManager.ExecutePendingTransactions();
+			scan();
 		}
 
 		public override void OnDestroy()

@@ -69,7 +69,7 @@ namespace WorkTime.Tests
 		}
 
 		[Fact]
-		public void WithoutAFrameIn5SecondsInRegistersWithoutAPhotoOrIsRefused()
+		public void WithoutAFrameIn5SecondsInRegistersWithoutAPhotoOrIsRefusedUntilAFrameComes()
 		{
 			Start("GetPhoto", true);
 			Assert.Contains("toast: " + S(Resource.String.Messages_20), Run("item listViewWorkers 0", "tap buttonIN", "wait 5300"));
@@ -78,6 +78,8 @@ namespace WorkTime.Tests
 			Resume();
 			Assert.Contains("toast: " + S(Resource.String.Messages_21), Run("item listViewWorkers 1", "tap buttonIN", "wait 5300"));
 			Assert.Single(Query("SELECT * FROM TimeSheet"));
+			Run("frame " + Frame(), "item listViewWorkers 1", "tap buttonIN", "wait 1000");
+			Assert.Equal("Bob", Query("SELECT UserName FROM TimeSheet WHERE PhotoStart IS NOT NULL").Single()[0]);
 		}
 
 		[Fact]

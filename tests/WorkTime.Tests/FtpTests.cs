@@ -96,6 +96,20 @@ namespace WorkTime.Tests
 		}
 
 		[Fact]
+		public void RegistrationsCloseTogetherUploadOneAtATimeSoTheFileHoldsThemAll()
+		{
+			StartMain("Ann,1", "Bob,2", "Cid,3");
+			string[] three = { "item listViewWorkers 0", "tap buttonIN", "item listViewWorkers 1", "tap buttonIN", "item listViewWorkers 2", "tap buttonIN" };
+			Connect("1", "127.0.0.1/reports", "ftptest");
+			Run(three);
+			Assert.Equal("Ann,Bob,Cid", Employees(Sent(Path.Combine(FtpDir, "reports"), DateTime.Now.ToString("MM.yyyy"), ".xlsx")));
+			Sql("DELETE FROM TimeSheet");
+			Connect("2", "127.0.0.1/share", "smbtest");
+			Run(three);
+			Assert.Equal("Ann,Bob,Cid", Employees(Sent(Share, DateTime.Now.ToString("MM.yyyy"), ".xlsx")));
+		}
+
+		[Fact]
 		public void UpdateEmployeesLoadsUsersXlsFromTheFtpServerAndAWrongPasswordChangesNothing()
 		{
 			StartMain("Old,9");
