@@ -82,12 +82,14 @@ namespace WorkTime
         {
             base.OnResume();
             App.MainActivityVisible = true;
+            Android.Nfc.NfcAdapter.GetDefaultAdapter(this)?.EnableForegroundDispatch(this, PendingIntent.GetActivity(this, 0, new Intent(this, typeof(MainActivity)).SetFlags(ActivityFlags.SingleTop), 0), null, null);
         }
 
         protected override void OnPause()
         {
             base.OnPause();
             App.MainActivityVisible = false;
+            Android.Nfc.NfcAdapter.GetDefaultAdapter(this)?.DisableForegroundDispatch(this);
             if (App.KioskMode)
             {
                 App._ThreadAutomatics = new System.Threading.Thread(Automatics.ExpandApp);
@@ -141,6 +143,7 @@ namespace WorkTime
                 default:
                     return;
             }
+            App.fragManager.PopBackStack(null, Android.Support.V4.App.FragmentManager.PopBackStackInclusive);
             App.fragManager.BeginTransaction().Replace(Resource.Id.content_frame, fragment).Commit();
             drawerLayout.CloseDrawers();
         }

@@ -38,7 +38,7 @@ namespace Android.Content
 	public class ContentResolver : Java.Lang.Object { }
 
 	[Flags]
-	public enum ActivityFlags { NewTask = 0x10000000 }
+	public enum ActivityFlags { NewTask = 0x10000000, SingleTop = 0x20000000 }
 
 	public class Intent : Java.Lang.Object
 	{
@@ -54,6 +54,8 @@ namespace Android.Content
 		public Intent PutExtra(string name, byte[] value) { extras[name] = value; return this; }
 		public byte[] GetByteArrayExtra(string name) => extras.TryGetValue(name, out var v) ? v as byte[] : null;
 	}
+
+	public class IntentFilter : Java.Lang.Object { }
 
 	public interface IDialogInterface : IJavaObject
 	{
@@ -132,6 +134,12 @@ namespace Android.App
 		public SoftInput WindowSoftInputMode;
 		public ConfigChanges ConfigurationChanges;
 		public LaunchMode LaunchMode;
+	}
+
+	// Only as NFC foreground dispatch takes it.
+	public sealed class PendingIntent : Java.Lang.Object
+	{
+		public static PendingIntent GetActivity(Context context, int requestCode, Intent intent, int flags) => new PendingIntent();
 	}
 
 	public class Application : ContextWrapper

@@ -50,7 +50,7 @@ namespace Host
 					Screen();
 					break;
 				case "tap":
-					if (Find(arg) == null && Preferences() is PreferenceFragmentCompat f && f.FindPreference(arg) is Preference p)
+					if (Find(arg) == null && Preferences() is PreferenceFragmentCompat f && ShownPreference(f, arg) is Preference p)
 						f.Tap(p);
 					else if (Find(arg) == null && RowView(arg) is View rv)
 						rv.PerformClick();
@@ -99,7 +99,7 @@ namespace Host
 							Print("error: no button " + arg);
 					break;
 				case "pref":
-					if (Preferences() is PreferenceFragmentCompat pf && pf.FindPreference(arg) is Preference pp)
+					if (Preferences() is PreferenceFragmentCompat pf && ShownPreference(pf, arg) is Preference pp)
 						pf.Set(pp, rest);
 					else
 						Print("error: no preference " + arg);
@@ -190,6 +190,8 @@ namespace Host
 						yield return d;
 		}
 
+		static Preference ShownPreference(PreferenceFragmentCompat f, string key) => PreferenceList.Shown(f.PreferenceScreen).FirstOrDefault(p => p.Key == key);
+
 		static PreferenceFragmentCompat Preferences() => Tree(Current?.content, true).OfType<PreferenceList>().FirstOrDefault()?.fragment;
 
 		static void Menu(string idName)
@@ -244,15 +246,15 @@ namespace Host
 				Scanner(args, Frame);
 		}
 
-		// `nfc HEX`: a tag with that id, delivered to the current activity as Android's foreground dispatch does.
+		// `nfc HEX`: a tag with that id, delivered as Android's foreground dispatch does to the activity that enabled it.
 		static void Nfc(string hex)
 		{
 			if (hex.Length == 0 || hex.Length % 2 != 0 || !hex.All(Uri.IsHexDigit))
 				Print("error: nfc HEX");
-			else if (Current == null)
-				Print("error: no activity");
+			else if (Android.Nfc.NfcAdapter.Dispatch == null)
+				Print("nfc: no app took the tag");
 			else
-				Current.NewIntent(new Intent("android.nfc.action.TAG_DISCOVERED")
+				Android.Nfc.NfcAdapter.Dispatch.NewIntent(new Intent("android.nfc.action.TAG_DISCOVERED")
 					.PutExtra("android.nfc.extra.ID", Enumerable.Range(0, hex.Length / 2).Select(k => Convert.ToByte(hex.Substring(2 * k, 2), 16)).ToArray()));
 		}
 

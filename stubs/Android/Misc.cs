@@ -1,5 +1,5 @@
 // Stand-in for the small Android namespaces the app names: Manifest permissions, Android.Text, Android.Util,
-// Android.Media (the speaker), Android.Provider (the device id), Android.Nfc (the tag intent's names), drawables
+// Android.Media (the speaker), Android.Provider (the device id), Android.Nfc (foreground dispatch), drawables
 // (named by their resource), the soft keyboard; and empty types
 // for namespaces the app only imports.
 using System;
@@ -90,9 +90,19 @@ namespace Android.Graphics.Drawables
 
 namespace Android.Nfc
 {
-	public static class NfcAdapter
+	// The reader: `nfc HEX` hands a tag to the activity that enabled foreground dispatch (one does while it is resumed).
+	public class NfcAdapter : Java.Lang.Object
 	{
 		public const string ActionTagDiscovered = "android.nfc.action.TAG_DISCOVERED", ExtraId = "android.nfc.extra.ID";
+		internal static Android.App.Activity Dispatch;
+		public static NfcAdapter GetDefaultAdapter(Context context) => new NfcAdapter();
+		public void EnableForegroundDispatch(Android.App.Activity activity, Android.App.PendingIntent intent, IntentFilter[] filters, string[][] techLists) => Dispatch = activity;
+
+		public void DisableForegroundDispatch(Android.App.Activity activity)
+		{
+			if (Dispatch == activity)
+				Dispatch = null;
+		}
 	}
 }
 

@@ -145,18 +145,12 @@ namespace Host
 	{
 		internal readonly PreferenceFragmentCompat fragment;
 		internal PreferenceList(Context context, PreferenceFragmentCompat fragment) : base(context) { this.fragment = fragment; }
-		internal IEnumerable<string> Lines() => Lines(fragment.PreferenceScreen);
+		internal IEnumerable<string> Lines() => Shown(fragment.PreferenceScreen).Select(p =>
+			$"{p.Key ?? "-"} {p.GetType().Name} \"{Device.Flat(p.Title)}\" \"{Device.Flat(p.Summary)}\"" + (p.Current != null ? " = " + p.Current : "") + (p.Enabled ? "" : " disabled"));
 
-		static IEnumerable<string> Lines(PreferenceGroup group)
-		{
-			foreach (var p in group.items.Where(p => p.Visible))
-			{
-				yield return $"{p.Key ?? "-"} {p.GetType().Name} \"{Device.Flat(p.Title)}\" \"{Device.Flat(p.Summary)}\"" + (p.Current != null ? " = " + p.Current : "") + (p.Enabled ? "" : " disabled");
-				if (p is PreferenceCategory c)
-					foreach (var l in Lines(c))
-						yield return l;
-			}
-		}
+		// The visible preferences of the open screen, those of its categories with them (not those inside a nested screen).
+		internal static IEnumerable<Preference> Shown(PreferenceGroup group) =>
+			group.items.Where(p => p.Visible).SelectMany(p => p is PreferenceCategory c ? new[] { p }.Concat(Shown(c)) : new[] { p });
 	}
 }
 

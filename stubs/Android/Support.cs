@@ -70,6 +70,15 @@ namespace Android.Support.V4.App
 
 		internal FragmentManager(FragmentActivity activity, Fragment parent) { this.activity = activity; this.parent = parent; }
 		public FragmentTransaction BeginTransaction() => new FragmentTransaction(this);
+		public const int PopBackStackInclusive = 1;
+
+		// As the app calls it (no name, PopBackStackInclusive): the whole back stack is undone.
+		public void PopBackStack(string name, int flags)
+		{
+			while (Pop())
+			{
+			}
+		}
 
 		public bool ExecutePendingTransactions()
 		{

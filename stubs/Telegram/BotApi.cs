@@ -45,11 +45,18 @@ public class BotApi
 					}
 				}
 			}
-			catch (Exception) when (!listener.IsListening) { }
+			catch (Exception) when (stopped) { }
 		}) { IsBackground = true }.Start();
 	}
 
-	public void Stop() => listener.Close();
+	// Mono's Close leaves IsListening true: the flag tells the listener thread that it was stopped.
+	volatile bool stopped;
+
+	public void Stop()
+	{
+		stopped = true;
+		listener.Close();
+	}
 
 	public void Text(long chat, string text) => Add(chat, "text", text);
 

@@ -3,6 +3,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using NPOI.HSSF.UserModel;
@@ -141,8 +142,10 @@ namespace Syncfusion.XlsIO
 			}
 			if (options == ExcelExportDataTableOptions.ColumnNames)
 				r++;
+			// A number that is no date comes whole (a 13-digit code), any other cell as it shows.
 			for (; r <= range.LastRow; r++)
-				t.Rows.Add(Enumerable.Range(range.Column, t.Columns.Count).Select(c => (object)range[r, c].Text).ToArray());
+				t.Rows.Add(Enumerable.Range(range.Column, t.Columns.Count).Select(c => s.GetRow(r - 1)?.GetCell(c - 1) is ICell n && n.CellType == CellType.Numeric && !DateUtil.IsCellDateFormatted(n)
+					? n.NumericCellValue.ToString("0.###############", CultureInfo.InvariantCulture) : (object)range[r, c].Text).ToArray());
 			return t;
 		}
 

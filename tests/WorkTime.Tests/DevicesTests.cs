@@ -95,13 +95,14 @@ namespace WorkTime.Tests
 		}
 
 		[Fact]
-		public void AnNfcCardWithAnEmployeesCodeRegistersWithoutTheScreenStartingOver()
+		public void AnNfcCardWithAnEmployeesCodeRegistersWithoutTheScreenStartingOverAndNotInTheBackground()
 		{
 			Start("NFCEnable", true);
 			Run("nfc 0a1b2c");
 			Assert.Equal("Bob", Query("SELECT UserName FROM TimeSheet").Single()[0]);
 			Assert.Equal("Bob", App.CurrentUser[0]);
 			Assert.False(App.isNFC);
+			Assert.Contains("nfc: no app took the tag", Run("back", "nfc 0a1b2c"));
 		}
 
 		[Fact]

@@ -50,9 +50,10 @@ namespace WorkTime.Tests
 		public void TheSettingsCheckFindsItsLetterOnlyWithTheRightPassword()
 		{
 			StartMain();
+			Settings(Pass);
 			foreach (var (pass, result) in new[] { (Pass, Resource.String.SettingsEmailIsCorrect), ("wrong", Resource.String.SettingsEmailIsIncorrect) })
 			{
-				Settings(pass);
+				Run("pref SourceEmailPass " + pass);
 				string summary = "\"" + S(result) + "\"";
 				Run("tap CheckEmailButton");
 				for (int i = 0; i < 100 && !Run("screen").Contains(summary); i++)

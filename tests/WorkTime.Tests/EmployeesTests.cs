@@ -1,5 +1,6 @@
 using System.Linq;
 using Android.Widget;
+using Syncfusion.XlsIO;
 using Xunit;
 
 namespace WorkTime.Tests
@@ -29,6 +30,24 @@ namespace WorkTime.Tests
 
 			long start = (long)Query("SELECT WorkStart FROM TimeSheet").Single()[0];
 			Assert.Contains("| Ann | " + System.DateTimeOffset.FromUnixTimeSeconds(start - 78319).ToLocalTime().ToString("HH:mm"), Run("screen"));
+		}
+
+		[Fact]
+		public void AnXlsxFileGivesANumericCodeWholeAndATextCodeAsWritten()
+		{
+			StartMain();
+			IWorkbook book = new ExcelEngine().Excel.Workbooks.Create(1);
+			IRange cells = book.Worksheets[0].Range;
+			cells["A1"].Text = "Name";
+			cells["A2"].Text = "Ann";
+			cells["B2"].Number = 4601234567890;
+			cells["A3"].Text = "Bob";
+			cells["B3"].Text = "0012";
+			string file = System.IO.Path.Combine(Folder, "users.xlsx");
+			using (var f = System.IO.File.Create(file))
+				book.SaveAs(f);
+			Run("menu nav_employees", "pick " + file, "tap UsersHelpbtn", "tap UsersbtnSave", "tap btnSaveSettings", "wait 1100");
+			Assert.Equal(new[] { "Ann|4601234567890", "Bob|0012" }, Query("SELECT UserName, Value1 FROM Users ORDER BY UserName").Select(r => r[0] + "|" + r[1]));
 		}
 
 		[Fact]

@@ -46,7 +46,7 @@ namespace WorkTime.Tests
 		}
 
 		[Fact]
-		public void ThePasswordGuardsTheEmployeesLogAndPreferencesPages()
+		public void ThePasswordGuardsTheEmployeesLogAndPreferencesPagesAndBackNeverShowsThemAfterTheMainScreen()
 		{
 			StartMain();
 			SetPref("PrefPassword", "1234");
@@ -62,6 +62,8 @@ namespace WorkTime.Tests
 				Assert.False(App.IsLoginPageShow);
 				Resume();
 			}
+			Run("menu nav_preferences", "text PasswordEditText 1234", "button yes", "tap CameraSets", "menu nav_main", "wait 1100");
+			Assert.Contains("screen: none", Run("back", "screen"));
 		}
 
 		[Fact]
