@@ -144,7 +144,7 @@ namespace Syncfusion.XlsIO
 				r++;
 			// A number that is no date comes whole (a 13-digit code), any other cell as it shows.
 			for (; r <= range.LastRow; r++)
-				t.Rows.Add(Enumerable.Range(range.Column, t.Columns.Count).Select(c => s.GetRow(r - 1)?.GetCell(c - 1) is ICell n && n.CellType == CellType.Numeric && !DateUtil.IsCellDateFormatted(n)
+				t.Rows.Add(Enumerable.Range(range.Column, t.Columns.Count).Select(c => Syncfusion.XlsIO.Range.Cell(s, r, c, false) is ICell n && n.CellType == CellType.Numeric && !DateUtil.IsCellDateFormatted(n)
 					? n.NumericCellValue.ToString("0.###############", CultureInfo.InvariantCulture) : (object)range[r, c].Text).ToArray());
 			return t;
 		}
