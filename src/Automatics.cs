@@ -39,6 +39,7 @@ namespace WorkTime
                 int state3 = (int)pm.Class.GetField("ACQUIRE_CAUSES_WAKEUP").GetInt(null);
                 WakeLock wl = pm.NewWakeLock((WakeLockFlags)(state | state2 | state3), "ScreenWakeLock");
                 wl.Acquire();
+                wl.Release();
             }
             catch (Exception)
             {

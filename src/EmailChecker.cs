@@ -42,7 +42,7 @@ namespace WorkTime
                 using (var client = new ImapClient())
                 {
                     client.Timeout = 30000;
-                    client.Connect(App.ImapServer, Int32.Parse(App.ImapPort), App.SslEnable ? MailKit.Security.SecureSocketOptions.SslOnConnect : MailKit.Security.SecureSocketOptions.None);
+                    client.Connect(App.ImapServer, Int32.Parse(App.ImapPort), App.SslEnable ? MailKit.Security.SecureSocketOptions.SslOnConnect : MailKit.Security.SecureSocketOptions.StartTlsWhenAvailable);
                     client.Authenticate(App.SourceEmail, App.SourceEmailPass);
 
                     var inbox = client.Inbox;
@@ -103,7 +103,7 @@ namespace WorkTime
                             toEmail = emails.Address.ToLower();
                         }
                     }
-                    bool correctsubject = ParseSubject(message.Subject);
+                    bool correctsubject = ParseSubject(message.Subject ?? "");
                     inbox.AddFlags(uid, MessageFlags.Seen, true);
                     if (toEmail != "")
                     {

@@ -89,7 +89,7 @@ namespace WorkTime
                     var ftpurl = new Uri(App.FTPaddress);
                     string host1 = ftpurl.Host;
                     var pathdir = ftpurl.AbsolutePath;
-                    using (var client = new FtpClient(host1, user, pass))
+                    using (var client = new FtpClient(host1, ftpurl.Port, user, pass))
                     {
                         client.Connect();
                         client.CreateDirectory(pathdir, true);
@@ -128,7 +128,7 @@ namespace WorkTime
             using (var client = new FtpClient())
             {
                 client.Host = host1;
-                client.Credentials = new System.Net.NetworkCredential(App.FTPuser, App.FTPpassword);
+                client.Credentials = new System.Net.NetworkCredential(user, pass);
                 client.CreateDirectory(pathdir, true);
                 client.Disconnect();
             }

@@ -55,7 +55,7 @@ namespace WorkTime
                     catch { }
                 }
             }
-            catch (Exception e) { }
+            catch (Exception e) { StaticVoids.SaveLog("Error history row: " + e.Message.Trim().Replace("\r\n", " ")); }
             return view;
         }
 
@@ -89,7 +89,11 @@ namespace WorkTime
                 items.Remove(RemoveItem);
                 NotifyDataSetChanged();
             }
-            catch (Exception e) { }
+            catch (Exception e)
+            {
+                StaticVoids.SaveLog("Error remove history row: " + e.Message.Trim().Replace("\r\n", " "));
+                Toast.MakeText(context, e.Message, ToastLength.Long).Show();
+            }
         }
 
         public void updateHistoryList(System.Collections.Generic.List<TableItemHistory> _items)

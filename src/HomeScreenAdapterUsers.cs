@@ -215,13 +215,13 @@ namespace WorkTime
             FilterResults results)
         {
             using (var values = results.Values)
-                _adapter.items = values.ToArray<Java.Lang.Object>()
-                    .Select(r => r.ToNetObject<string[]>()).ToList();
+                _adapter.items = values?.ToArray<Java.Lang.Object>()
+                    .Select(r => r.ToNetObject<string[]>()).ToList() ?? _adapter.itemsOriginal;
 
             _adapter.NotifyDataSetChanged();
 
             // Don't do this and see GREF counts rising
-            constraint.Dispose();
+            constraint?.Dispose();
             results.Dispose();
         }
     }

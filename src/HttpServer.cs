@@ -126,7 +126,14 @@ namespace WorkTime
                 catch (Exception ex)
                 {
                     SaveLog("Error web server: " + ex.Message.Trim().Replace("\r\n", " "));
-                    context.Response.StatusCode = 500;
+                    try
+                    {
+                        context.Response.StatusCode = 500;
+                    }
+                    catch (InvalidOperationException)
+                    {
+                        // the answer had begun: its headers are sent
+                    }
                 }
                 context.Response.Close();
             }
@@ -135,7 +142,7 @@ namespace WorkTime
         static void Answer(HttpListenerContext context)
         {
             var query = context.Request.QueryString;
-            if ((query["password"] ?? "") != (App.WebPassword ?? ""))
+            if (string.IsNullOrEmpty(App.WebPassword) || (query["password"] ?? "") != App.WebPassword)
             {
                 SaveLog("Web server: wrong password from " + context.Request.RemoteEndPoint);
                 context.Response.StatusCode = 403;

@@ -136,10 +136,15 @@ namespace WorkTime
             });
         }
 
+        static readonly object LogLock = new object();
+
         public static void SaveLog(string text)
         {
             string line = DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss") + " " + text + "\n";
-            App.LogText += line;
+            lock (LogLock)
+            {
+                App.LogText += line;
+            }
             try
             {
                 File.AppendAllText(App._dir.Path + "/log.txt", line);
@@ -245,6 +250,7 @@ namespace WorkTime
                 App._MediaPlayer = new MediaPlayer();
                 AssetFileDescriptor descriptor = App.MainActivity.Assets.OpenFd(fileName);
                 App._MediaPlayer.SetDataSource(descriptor.FileDescriptor, descriptor.StartOffset, descriptor.Length);
+                descriptor.Close();
                 App._MediaPlayer.Prepare();
                 App._MediaPlayer.Start();
             }
@@ -459,7 +465,7 @@ namespace WorkTime
                 using (var client = new MailKit.Net.Smtp.SmtpClient())
                 {
                     client.Timeout = 30000;
-                    client.Connect(App.SmtpServer, int.Parse(App.SmtpPort), App.SslEnable ? MailKit.Security.SecureSocketOptions.SslOnConnect : MailKit.Security.SecureSocketOptions.None);
+                    client.Connect(App.SmtpServer, int.Parse(App.SmtpPort), App.SslEnable ? MailKit.Security.SecureSocketOptions.SslOnConnect : MailKit.Security.SecureSocketOptions.StartTlsWhenAvailable);
                     client.Authenticate(App.SourceEmail, App.SourceEmailPass);
                     client.Send(message);
                     client.Disconnect(true);
@@ -475,7 +481,8 @@ namespace WorkTime
         // object mark in the name. The employees of the file replace those in Users, within the licence's count.
         public static int LoadUsers(Stream stream)
         {
-            IWorksheet sheet = new ExcelEngine().Excel.Workbooks.Open(stream).Worksheets[0];
+            using ExcelEngine excelEngine = new ExcelEngine();
+            IWorksheet sheet = excelEngine.Excel.Workbooks.Open(stream).Worksheets[0];
             DataTable table = sheet.ExportDataTable(sheet.Range, ExcelExportDataTableOptions.ColumnNames);
             string[] marks = new[] { Resource.String.professionАп1, Resource.String.professionАп2, Resource.String.professionmr1, Resource.String.professionmr2 }
                 .Select(id => App.MainActivity.GetString(id)).ToArray();
@@ -536,7 +543,7 @@ namespace WorkTime
                         App.FTPaddress = "ftp://" + App.FTPaddress;
                     }
                     var ftpurl = new Uri(App.FTPaddress);
-                    using (var client = new FluentFTP.FtpClient(ftpurl.Host, App.FTPuser, App.FTPpassword))
+                    using (var client = new FluentFTP.FtpClient(ftpurl.Host, ftpurl.Port, App.FTPuser, App.FTPpassword))
                     {
                         client.Connect();
                         if (!client.Download(stream, ftpurl.AbsolutePath.TrimEnd('/') + "/" + fileName))

@@ -303,7 +303,10 @@ namespace WorkTime.Fragments
 								{
 									try
 									{
-										progressDialog.SetMessage(GetString(Resource.String.WTSinformServer));
+										App.MainActivity.RunOnUiThread(() =>
+										{
+											progressDialog.SetMessage(GetString(Resource.String.WTSinformServer));
+										});
 										StaticVoids.WTSLoadVoid("users.xls");
 									}
 									catch
@@ -336,6 +339,11 @@ namespace WorkTime.Fragments
 							}
 							catch (Exception ex)
 							{
+								StaticVoids.SaveLog("Error load users: " + ex.Message.Trim().Replace("\r\n", " "));
+								App.MainActivity.RunOnUiThread(() =>
+								{
+									progressDialog.Dismiss();
+								});
 							}
 						});
 						App._ThreadLoadUsers.Start();
@@ -530,7 +538,10 @@ namespace WorkTime.Fragments
 						{
 							if (App.Latitude == 0 || App.Longitude == 0)
 							{
-								Toast.MakeText(App.MainActivity, GetString(Resource.String.Messages_17), ToastLength.Long).Show();
+								App.MainActivity.RunOnUiThread(() =>
+								{
+									Toast.MakeText(App.MainActivity, GetString(Resource.String.Messages_17), ToastLength.Long).Show();
+								});
 								if (App.SoundEnable)
 								{
 									StaticVoids.PlaySoundAsync("error.mp3");
@@ -958,6 +969,7 @@ namespace WorkTime.Fragments
 								App.tableItemsHistory.Add(row);
 							}
 						}
+						dr.Close();
 						con.Close();
 					}
 				}
@@ -1804,9 +1816,9 @@ namespace WorkTime.Fragments
 						App.CurrentTimeNow = new System.DateTime(App.CurrentTimeNow.Year,
 							App.CurrentTimeNow.Month,
 							App.CurrentTimeNow.Day,
-							App.CurrentTimeNow.Hour + 1,
+							App.CurrentTimeNow.Hour,
 							0,
-							0);
+							0).AddHours(1);
 					}
 					else
 					{
@@ -2118,7 +2130,7 @@ namespace WorkTime.Fragments
 			try
 			{
 				byte[] ntpData = new byte[48];
-				UdpClient udpClient = new UdpClient();
+				using UdpClient udpClient = new UdpClient();
 				udpClient.Client.SendTimeout = 2000;
 				udpClient.Client.ReceiveTimeout = 2000;
 				IPHostEntry hostEntry = Dns.GetHostEntry("1.pool.ntp.org");
@@ -2153,7 +2165,7 @@ namespace WorkTime.Fragments
 			try
 			{
 				byte[] ntpData = new byte[48];
-				UdpClient udpClient = new UdpClient();
+				using UdpClient udpClient = new UdpClient();
 				udpClient.Client.SendTimeout = 1000;
 				udpClient.Client.ReceiveTimeout = 1000;
 				IPHostEntry hostEntry = Dns.GetHostEntry("time.windows.com");

@@ -282,7 +282,7 @@ namespace WorkTime.Fragments
 				using (var client = new MailKit.Net.Smtp.SmtpClient())
 				{
 					client.Timeout = 30000;
-					client.Connect(SmtpServer, Convert.ToInt32(SmtpPort), SslEnable ? SecureSocketOptions.SslOnConnect : SecureSocketOptions.None);
+					client.Connect(SmtpServer, Convert.ToInt32(SmtpPort), SslEnable ? SecureSocketOptions.SslOnConnect : SecureSocketOptions.StartTlsWhenAvailable);
 					client.Authenticate(SourceEmail, SourceEmailPass);
 					client.Send(message);
 					client.Disconnect(true);
@@ -290,7 +290,7 @@ namespace WorkTime.Fragments
 				using (var client = new MailKit.Net.Imap.ImapClient())
 				{
 					client.Timeout = 30000;
-					client.Connect(ImapServer, Convert.ToInt32(ImapPort), SslEnable ? SecureSocketOptions.SslOnConnect : SecureSocketOptions.None);
+					client.Connect(ImapServer, Convert.ToInt32(ImapPort), SslEnable ? SecureSocketOptions.SslOnConnect : SecureSocketOptions.StartTlsWhenAvailable);
 					client.Authenticate(SourceEmail, SourceEmailPass);
 					var inbox = client.Inbox;
 					inbox.Open(MailKit.FolderAccess.ReadWrite);

@@ -133,6 +133,7 @@ namespace WorkTime.Fragments
                 {
                     App.tableItemsUsers.Clear();
                     App.tableItemUsersLoad.Clear();
+                    App.ListSelected = false;
                     UsersAdapter.NotifyDataSetChanged();
                 }
                 catch { }
@@ -265,7 +266,7 @@ namespace WorkTime.Fragments
 
             App.tableItemUsersLoad.Clear();
 
-            ExcelEngine excelEngine = new ExcelEngine();
+            using ExcelEngine excelEngine = new ExcelEngine();
             IApplication application = excelEngine.Excel;
             List<string> list = new List<string>();
 
@@ -481,7 +482,8 @@ namespace WorkTime.Fragments
 
                 string profession = "";
 
-                if (_UserNameValue.ToLower().Contains(professionАп1.ToLower()) || _UserNameValue.ToLower().Contains(professionАп2.ToLower()))
+                if (_UserNameValue.ToLower().Contains(professionАп1.ToLower()) || _UserNameValue.ToLower().Contains(professionАп2.ToLower()) ||
+                    _UserNameValue.ToLower().Contains(professionмр1.ToLower()) || _UserNameValue.ToLower().Contains(professionмр2.ToLower()))
                 {
                     profession = GetString(Resource.String.professionАп1);
 
@@ -540,6 +542,7 @@ namespace WorkTime.Fragments
                 try
                 {
                     App.tableItemsUsers.RemoveAt(App.SelectedItem);
+                    App.ListSelected = false;
                     UsersAdapter.NotifyDataSetChanged();
                 }
                 catch { }

@@ -29,7 +29,9 @@ namespace WorkTime.Tests
 		// Sends from a new mailbox and waits for the reply to it.
 		MimeMessage Ask(string from, string subject)
 		{
-			var letter = new MimeMessage(new[] { MailboxAddress.Parse(from) }, new[] { MailboxAddress.Parse(User) }, subject, new TextPart("plain"));
+			var letter = new MimeMessage(new[] { MailboxAddress.Parse(from) }, new[] { MailboxAddress.Parse(User) }, subject ?? "", new TextPart("plain"));
+			if (subject == null)
+				letter.Headers.Remove(HeaderId.Subject);
 			using (var smtp = new SmtpClient())
 			using (var imap = new ImapClient())
 			{
@@ -82,6 +84,7 @@ namespace WorkTime.Tests
 			MimeMessage help = Ask(boss, "report please");
 			Assert.Contains(S(Resource.String.helpmessageemail), help.TextBody);
 			Assert.Empty(help.Attachments);
+			Assert.Contains(S(Resource.String.helpmessageemail), Ask(boss, null).TextBody);
 			Assert.Contains(S(Resource.String.fromnotcorrectdomen), Ask(NewUser("stranger"), today).Subject);
 
 			Run("menu nav_preferences", "tap EmailEnable");

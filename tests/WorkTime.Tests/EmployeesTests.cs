@@ -13,10 +13,10 @@ namespace WorkTime.Tests
 			StartMain();
 			Run("menu nav_employees", "text UsernameEditText Ann,1", "tap UsersbtnSave", "text UserslistText Bob,2\\nCid,3\\n\\nDan,4", "tap UsersbtnSave");
 			Assert.Equal(new[] { "Ann", "Bob", "Cid", "Dan" }, App.tableItemsUsers.Select(u => u[0]));
-			Run("item Users_list 1", "text UsernameEditText Bobby,22", "tap UsersbtnEdit", "item Users_list 3", "tap UsersbtnDelete");
+			Run("item Users_list 1", "text UsernameEditText Bobby,22", "tap UsersbtnEdit", "item Users_list 2", "tap UsersbtnDelete", "tap UsersbtnDelete");
 			Run("tap btnSaveSettings", "wait 1100");
 
-			Assert.Equal(new[] { "Ann|1", "Bobby|22", "Cid|3" }, Query("SELECT UserName, Value1 FROM Users ORDER BY UserName").Select(r => r[0] + "|" + r[1]));
+			Assert.Equal(new[] { "Ann|1", "Bobby|22", "Dan|4" }, Query("SELECT UserName, Value1 FROM Users ORDER BY UserName").Select(r => r[0] + "|" + r[1]));
 			Assert.Equal(3, Find<ListView>("listViewWorkers").Adapter.Count);
 		}
 

@@ -41,6 +41,33 @@ namespace WorkTime.Tests
 		}
 
 		[Fact]
+		public void RoundTimeTakesAnInAfter23ToTheNextMidnight()
+		{
+			while (DateTime.UtcNow.Minute == 0 || DateTime.UtcNow.Minute == 59)
+				System.Threading.Thread.Sleep(1000);
+			// the local time is 23:xx in this zone
+			int offset = (23 - DateTime.UtcNow.Hour + 24) % 24, west = offset > 14 ? 24 - offset : 0;
+			string zone = Environment.GetEnvironmentVariable("TZ");
+			Environment.SetEnvironmentVariable("TZ", west > 0 ? "Etc/GMT+" + west : "Etc/GMT-" + offset);
+			TimeZoneInfo.ClearCachedData();
+			try
+			{
+				StartMain("Ann,1");
+				SetPref("RoundTime", true);
+				Resume();
+				Run("item listViewWorkers 0", "tap buttonIN");
+				DateTime midnight = DateTime.Today.AddDays(1);
+				Assert.Equal(new object[] { midnight.ToString("yyyy-MM-dd HH:mm:ss"), (long)midnight.ToUniversalTime().Subtract(new DateTime(1970, 1, 1)).TotalSeconds + 78319 },
+					Query("SELECT DateRow, WorkStart FROM TimeSheet").Single());
+			}
+			finally
+			{
+				Environment.SetEnvironmentVariable("TZ", zone);
+				TimeZoneInfo.ClearCachedData();
+			}
+		}
+
+		[Fact]
 		public void ANameOrCodeTypedWithEnterRegistersAndSearchFilters()
 		{
 			StartMain("Ann,1", "Bob,2");

@@ -62,6 +62,18 @@ namespace WorkTime.Tests
 			var refused = Assert.Throws<WebException>(() => web.DownloadData(url + "wrong"));
 			Assert.Equal(HttpStatusCode.Forbidden, ((HttpWebResponse)refused.Response).StatusCode);
 			Assert.Contains("wrong password", App.LogText);
+
+			// a client that leaves while its report is written does not stop the server
+			for (int i = 0; i < 20 && !App.LogText.Contains("Error web server"); i++, Run("wait 300"))
+				using (var client = new System.Net.Sockets.TcpClient("127.0.0.1", 43731) { LingerState = new System.Net.Sockets.LingerOption(true, 0) })
+				{
+					byte[] get = System.Text.Encoding.ASCII.GetBytes("GET " + new Uri(url + "pw").PathAndQuery + " HTTP/1.1\r\nHost: 127.0.0.1\r\n\r\n");
+					client.GetStream().Write(get, 0, get.Length);
+				}
+			Assert.Equal("PK", System.Text.Encoding.ASCII.GetString(web.DownloadData(url + "pw").Take(2).ToArray()));
+			SetPref("WebPassword", "");
+			Resume();
+			Assert.Equal(HttpStatusCode.Forbidden, ((HttpWebResponse)Assert.Throws<WebException>(() => web.DownloadData(url)).Response).StatusCode);
 		}
 
 		[Fact]
