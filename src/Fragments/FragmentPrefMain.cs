@@ -84,13 +84,13 @@ namespace WorkTime.Fragments
 				{
 					KeepRowsCount.PreferenceChange += delegate (object sender, Preference.PreferenceChangeEventArgs e)
 					{
-						string old_val1 = App.KeepRowsCount;
-						string new_val1 = e.NewValue.ToString().Trim();
-						if (new_val1 == "0")
+						string old_val = App.KeepRowsCount;
+						string new_val = e.NewValue.ToString().Trim();
+						if (new_val == "0")
 						{
 							StaticVoids.ClearHistory(true);
 							StaticVoids.ShowToast(App.MainActivity.GetString(Resource.String.HistoryWasCleared));
-							KeepRowsCount.Text = old_val1;
+							KeepRowsCount.Text = old_val;
 						}
 					};
 				}
@@ -169,8 +169,8 @@ namespace WorkTime.Fragments
 					{
 						try
 						{
-							string new_val1 = e.NewValue.ToString().Trim();
-							MailAddress address = new MailAddress(new_val1);
+							string new_val = e.NewValue.ToString().Trim();
+							MailAddress address = new MailAddress(new_val);
 							if (address.Host == "mail.ru" || address.Host == "inbox.ru" || address.Host == "list.ru" || address.Host == "bk.ru" || address.Host == "yandex.ru" || address.Host == "gmail.com")
 							{
 								if (address.Host == "inbox.ru" || address.Host == "list.ru" || address.Host == "bk.ru")
@@ -205,8 +205,8 @@ namespace WorkTime.Fragments
 									var alertDialog = alertDialogBuilder.Create();
 									alertDialog.Window.SetSoftInputMode(SoftInput.StateAlwaysVisible);
 									alertDialog.Show();
-									TextView t1 = (TextView)alertDialog.FindViewById(Resource.Id.alertTitle);
-									if (t1 != null) t1.MovementMethod = LinkMovementMethod.Instance;
+									TextView title = (TextView)alertDialog.FindViewById(Resource.Id.alertTitle);
+									if (title != null) title.MovementMethod = LinkMovementMethod.Instance;
 								}
 							}
 						}
@@ -222,7 +222,7 @@ namespace WorkTime.Fragments
 				SetPreferencesFromResource(Resource.Xml.preferences_main, rootKey);
 				PreferenceManager.SetDefaultValues(Activity, Resource.Xml.preferences_main, false);
 				FillSummaryList(PreferenceScreen);
-				SwitchPreferenceCompat WebPassword = (SwitchPreferenceCompat)FindPreference("WebServerEnable");
+				SwitchPreferenceCompat WebServerEnable = (SwitchPreferenceCompat)FindPreference("WebServerEnable");
 				StaticVoids.InitIp();
 				try
 				{
@@ -236,7 +236,7 @@ namespace WorkTime.Fragments
 						if (ipaddress != "")
 						{
 							ipaddress = ipaddress.Trim().Substring(0, ipaddress.Trim().Length - 1);
-							WebPassword.Summary = GetString(Resource.String.InstallProgramOnComputerLink) + " " + ipaddress;
+							WebServerEnable.Summary = GetString(Resource.String.InstallProgramOnComputerLink) + " " + ipaddress;
 						}
 					}
 				}
@@ -250,12 +250,12 @@ namespace WorkTime.Fragments
 				Preference FTPSets = FindPreference("FTPSets");
 				Preference WTSSets = FindPreference("WTSSets");
 				Preference TelegramSets = FindPreference("TelegramSets");
-				SetViewsVisible(WebPassword, WebServerSets);
+				SetViewsVisible(WebServerEnable, WebServerSets);
 				SetViewsVisible(EmailEnable, EmailSets);
 				SetViewsVisible(FTPEnable, FTPSets);
 				SetViewsVisible(WTSEnable, WTSSets);
 				SetViewsVisible(TelegramEnable, TelegramSets);
-				SetViewsEventClick(WebPassword, WebServerSets);
+				SetViewsEventClick(WebServerEnable, WebServerSets);
 				SetViewsEventClick(EmailEnable, EmailSets);
 				SetViewsEventClick(FTPEnable, FTPSets);
 				SetViewsEventClick(WTSEnable, WTSSets);
@@ -295,21 +295,21 @@ namespace WorkTime.Fragments
 					var inbox = client.Inbox;
 					inbox.Open(MailKit.FolderAccess.ReadWrite);
 					var dsfolder = client.GetFolder(MailKit.SpecialFolder.Sent);
-					IList<UniqueId> itms;
-					itms = inbox.Search(SearchQuery.NotSeen);
-					List<UniqueId> itemyreverse = new List<UniqueId>(itms);
-					itemyreverse.Reverse();
+					IList<UniqueId> unseenIds;
+					unseenIds = inbox.Search(SearchQuery.NotSeen);
+					List<UniqueId> newestFirst = new List<UniqueId>(unseenIds);
+					newestFirst.Reverse();
 
-					foreach (var uniqueId in itemyreverse)
+					foreach (var uniqueId in newestFirst)
 					{
-						var messagey = inbox.GetMessage(uniqueId);
-						bool isMessage = messagey.Subject.Contains(MessageSubject);
+						var received = inbox.GetMessage(uniqueId);
+						bool isMessage = received.Subject.Contains(MessageSubject);
 						if (isMessage)
 						{
-							foreach (var with1 in message.From.Mailboxes)
+							foreach (var mailbox in message.From.Mailboxes)
 							{
-								string fromName = with1.Name;
-								string fromAddress = with1.Address;
+								string fromName = mailbox.Name;
+								string fromAddress = mailbox.Address;
 							}
 							var summaries = inbox.Fetch(new[] { uniqueId }, MailKit.MessageSummaryItems.Flags | MailKit.MessageSummaryItems.GMailLabels);
 							inbox.AddFlags(uniqueId, MailKit.MessageFlags.Seen, true);
@@ -410,9 +410,9 @@ namespace WorkTime.Fragments
 						{
 							editTextPref.Text = App.KeepRowsCount;
 						}
-						bool success0 = long.TryParse(editTextPref.Text.Trim(), out long val0);
-						if (!success0) editTextPref.Text = "100000";
-						else if (val0 < 1000) editTextPref.Text = "1000";
+						bool isNumber = long.TryParse(editTextPref.Text.Trim(), out long rowsCount);
+						if (!isNumber) editTextPref.Text = "100000";
+						else if (rowsCount < 1000) editTextPref.Text = "1000";
 						App.KeepRowsCount = editTextPref.Text.Trim();
 					}
 					if (p.Key == "DeviceName")
