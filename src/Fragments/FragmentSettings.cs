@@ -179,11 +179,11 @@ namespace WorkTime.Fragments
         {
             try
             {
-                System.IO.FileInfo fi1;
+                System.IO.FileInfo fileInfo;
 
                 if (FileName == "")
                 {
-                    var FileRezult = await FilePicker.PickAsync(new PickOptions
+                    var pickedFile = await FilePicker.PickAsync(new PickOptions
                     {
                         PickerTitle = "Select a files",
                         FileTypes = new FilePickerFileType(
@@ -195,13 +195,13 @@ namespace WorkTime.Fragments
                         })
                     });
 
-                    FileName = FileRezult.FullPath;
+                    FileName = pickedFile.FullPath;
                 }
 
-                fi1 = new System.IO.FileInfo(FileName);
+                fileInfo = new System.IO.FileInfo(FileName);
 
                 // small than 100 Mb
-                if (fi1.Length > 100000000)
+                if (fileInfo.Length > 100000000)
                 {
                     Toast.MakeText(App.MainActivity, GetString(Resource.String.filetoobig), ToastLength.Long).Show();
                     return;
@@ -301,18 +301,18 @@ namespace WorkTime.Fragments
                     {
                         UsersEditTextListUsers.Text += FIO + ";" + Code.Trim() + "\r\n";
 
-                        var A = new TableItemUsersLoad();
+                        var userLoad = new TableItemUsersLoad();
 
                         FIO = FIO.Replace(professionАп1, "").Replace(professionАп2, "").Replace(professionАп1.ToLower(), "").Replace(professionАп2.ToLower(), "");
                         FIO = FIO.Replace(professionmr1, "").Replace(professionmr2, "").Replace(professionmr1.ToLower(), "").Replace(professionmr2.ToLower(), "");
 
-                        A.User = FIO;
-                        A.Code = Code;
+                        userLoad.User = FIO;
+                        userLoad.Code = Code;
 
-                        A.Row = drData.Rows.IndexOf(row);
-                        A.Column = 3;
+                        userLoad.Row = drData.Rows.IndexOf(row);
+                        userLoad.Column = 3;
 
-                        App.tableItemUsersLoad.Add(A);
+                        App.tableItemUsersLoad.Add(userLoad);
                     }
 
                 }
@@ -477,25 +477,25 @@ namespace WorkTime.Fragments
 
                 string professionАп1 = GetString(Resource.String.professionАп1);
                 string professionАп2 = GetString(Resource.String.professionАп2);
-                string professionмр1 = GetString(Resource.String.professionmr1);
-                string professionмр2 = GetString(Resource.String.professionmr2);
+                string professionmr1 = GetString(Resource.String.professionmr1);
+                string professionmr2 = GetString(Resource.String.professionmr2);
 
                 string profession = "";
 
                 if (_UserNameValue.ToLower().Contains(professionАп1.ToLower()) || _UserNameValue.ToLower().Contains(professionАп2.ToLower()) ||
-                    _UserNameValue.ToLower().Contains(professionмр1.ToLower()) || _UserNameValue.ToLower().Contains(professionмр2.ToLower()))
+                    _UserNameValue.ToLower().Contains(professionmr1.ToLower()) || _UserNameValue.ToLower().Contains(professionmr2.ToLower()))
                 {
                     profession = GetString(Resource.String.professionАп1);
 
                     _UserNameValue = _UserNameValue.Replace(professionАп1, "").Replace(professionАп2, "").Replace(professionАп1.ToLower(), "").Replace(professionАп2.ToLower(), "");
-                    _UserNameValue = _UserNameValue.Replace(professionмр1, "").Replace(professionмр2, "").Replace(professionмр1.ToLower(), "").Replace(professionмр2.ToLower(), "");
+                    _UserNameValue = _UserNameValue.Replace(professionmr1, "").Replace(professionmr2, "").Replace(professionmr1.ToLower(), "").Replace(professionmr2.ToLower(), "");
                 }
 
 
-                TableItemUsersLoad A = null;
+                TableItemUsersLoad userLoad = null;
                 try
                 {
-                    A = App.tableItemUsersLoad.Where(x => (x.User.Trim().ToLower() == App.tableItemsUsers[App.SelectedItem][0].Trim().ToLower())
+                    userLoad = App.tableItemUsersLoad.Where(x => (x.User.Trim().ToLower() == App.tableItemsUsers[App.SelectedItem][0].Trim().ToLower())
                                                           && x.Code.Trim().ToLower() == App.tableItemsUsers[App.SelectedItem][1].Trim().ToLower()).FirstOrDefault();
                 }
                 catch
@@ -523,10 +523,10 @@ namespace WorkTime.Fragments
                     App.tableItemsUsers[App.SelectedItem][2] = profession;
                 }
 
-                if (A != null)
+                if (userLoad != null)
                 {
-                    A.User = App.tableItemsUsers[App.SelectedItem][0];
-                    A.Code = App.tableItemsUsers[App.SelectedItem][1];
+                    userLoad.User = App.tableItemsUsers[App.SelectedItem][0];
+                    userLoad.Code = App.tableItemsUsers[App.SelectedItem][1];
                 }
 
 
@@ -620,19 +620,19 @@ namespace WorkTime.Fragments
 
             string professionАп1 = GetString(Resource.String.professionАп1);
             string professionАп2 = GetString(Resource.String.professionАп2);
-            string professionмр1 = GetString(Resource.String.professionmr1);
-            string professionмр2 = GetString(Resource.String.professionmr2);
+            string professionmr1 = GetString(Resource.String.professionmr1);
+            string professionmr2 = GetString(Resource.String.professionmr2);
 
             string profession = "";
 
             if (_UserNameValue.ToLower().Contains(professionАп1.ToLower()) || _UserNameValue.ToLower().Contains(professionАп2.ToLower()) ||
-                _UserNameValue.ToLower().Contains(professionмр1.ToLower()) || _UserNameValue.ToLower().Contains(professionмр2.ToLower())
+                _UserNameValue.ToLower().Contains(professionmr1.ToLower()) || _UserNameValue.ToLower().Contains(professionmr2.ToLower())
                 )
             {
                 profession = GetString(Resource.String.professionАп1);
 
                 _UserNameValue = _UserNameValue.Replace(professionАп1, "").Replace(professionАп2, "").Replace(professionАп1.ToLower(), "").Replace(professionАп2.ToLower(), "");
-                _UserNameValue = _UserNameValue.Replace(professionмр1, "").Replace(professionмр2, "").Replace(professionмр1.ToLower(), "").Replace(professionмр2.ToLower(), "");
+                _UserNameValue = _UserNameValue.Replace(professionmr1, "").Replace(professionmr2, "").Replace(professionmr1.ToLower(), "").Replace(professionmr2.ToLower(), "");
             }
 
 
