@@ -43,8 +43,6 @@ using ZXing;
 using ZXing.Mobile;
 using ZXing.Net.Mobile.Android;
 
-using SysDateTime = System.DateTime;
-
 #endregion Using Directives
 
 namespace WorkTime.Fragments
@@ -827,10 +825,9 @@ namespace WorkTime.Fragments
 			long _RowId = 0;
 			string _TimeIn = TextNotFix;
 			string _TimeOut = TextNotFix;
-			string winconn = String.Format("Data Source={0};Version=3;", App._fileBD.Path);
 			try
 			{
-				using (var con = new SqliteConnection(winconn))
+				using (var con = new SqliteConnection(App.connectionString))
 				{
 					con.Open();
 					using (SqliteCommand cmd = con.CreateCommand())
@@ -904,13 +901,13 @@ namespace WorkTime.Fragments
 								try
 								{
 									row.Photo = null;
-									byte[] decodedString = null;
+									byte[] photoBytes = null;
 									if (!App.DontShowPhoto)
 									{
-										decodedString = (byte[])dr["PhotoStart"];
-										row.Photo = BitmapFactory.DecodeByteArray(decodedString, 0, decodedString.Length);
+										photoBytes = (byte[])dr["PhotoStart"];
+										row.Photo = BitmapFactory.DecodeByteArray(photoBytes, 0, photoBytes.Length);
 									}
-									decodedString = null;
+									photoBytes = null;
 								}
 								catch (Exception ex)
 								{
@@ -955,13 +952,13 @@ namespace WorkTime.Fragments
 								try
 								{
 									row.Photo = null;
-									byte[] decodedString = null;
+									byte[] photoBytes = null;
 									if (!App.DontShowPhoto)
 									{
-										decodedString = (byte[])dr["PhotoEnd"];
-										row.Photo = BitmapFactory.DecodeByteArray(decodedString, 0, decodedString.Length);
+										photoBytes = (byte[])dr["PhotoEnd"];
+										row.Photo = BitmapFactory.DecodeByteArray(photoBytes, 0, photoBytes.Length);
 									}
-									decodedString = null;
+									photoBytes = null;
 								}
 								catch (Exception ex)
 								{
@@ -1055,8 +1052,7 @@ namespace WorkTime.Fragments
 
 		public void TimesToList()
 		{
-			string winconn = String.Format("Data Source={0};Version=3;", App._fileBD.Path);
-			using (var con = new SqliteConnection(winconn))
+			using (var con = new SqliteConnection(App.connectionString))
 			{
 				con.Open();
 				using (SqliteCommand cmd = con.CreateCommand())
@@ -1165,8 +1161,7 @@ namespace WorkTime.Fragments
 		{
 			App.tableItemsUsers.Clear();
 			App.tableItemUsersLoad.Clear();
-			string winconn = String.Format("Data Source={0};Version=3;", App._fileBD.Path);
-			using (var con = new SqliteConnection(winconn))
+			using (var con = new SqliteConnection(App.connectionString))
 			{
 				con.Open();
 				using (SqliteCommand cmd = con.CreateCommand())
@@ -1493,38 +1488,38 @@ namespace WorkTime.Fragments
 			{
 				imageChangeCam.Visibility = ViewStates.Invisible;
 			}
-			Android.OS.Handler handler4 = new Android.OS.Handler();
-			Action runn4 = new Action(() =>
+			Android.OS.Handler handler = new Android.OS.Handler();
+			Action runn = new Action(() =>
 			{
 				try
 				{
 					try
 					{
 						int newWidth = 0;
-						int piks = (int)TypedValue.ApplyDimension(ComplexUnitType.Dip, 1f, Context.Resources.DisplayMetrics);//1dpi in px
+						int pxPerDp = (int)TypedValue.ApplyDimension(ComplexUnitType.Dip, 1f, Context.Resources.DisplayMetrics);//1dpi in px
 						int newHeight = 0;
 						orientation = App.MainActivity.Resources.Configuration.Orientation;
-						RelativeLayout.LayoutParams params0;
+						RelativeLayout.LayoutParams previewParams;
 						if (orientation == Android.Content.Res.Orientation.Portrait)
 						{
 							newWidth = MainLinerlayoutFrame.Width;
 							newHeight = System.Convert.ToInt32(newWidth * App.CamScale);
 							newWidth = System.Convert.ToInt32(newHeight * App.CamScale * (1 + (0.75 - App.CamScale) * 2));
-							params0 = new RelativeLayout.LayoutParams(newWidth, ViewGroup.LayoutParams.MatchParent);
+							previewParams = new RelativeLayout.LayoutParams(newWidth, ViewGroup.LayoutParams.MatchParent);
 						}
 						else
 						{
 							newWidth = MainLinerlayoutFrame.Width;
 							newHeight = System.Convert.ToInt32(newWidth * App.CamScale);
-							params0 = new RelativeLayout.LayoutParams(ViewGroup.LayoutParams.MatchParent, newHeight);
+							previewParams = new RelativeLayout.LayoutParams(ViewGroup.LayoutParams.MatchParent, newHeight);
 						}
-						params0.AddRule(LayoutRules.CenterInParent);
-						camera_preview.LayoutParameters = params0;
+						previewParams.AddRule(LayoutRules.CenterInParent);
+						camera_preview.LayoutParameters = previewParams;
 						int newHeightMax = (int)TypedValue.ApplyDimension(ComplexUnitType.Dip, 70, Context.Resources.DisplayMetrics);
 						if (Button_IN.Height > newHeightMax)
 						{
 							LinearLayout.LayoutParams paramsBtn = new LinearLayout.LayoutParams(ViewGroup.LayoutParams.MatchParent, newHeightMax);
-							paramsBtn.SetMargins(15 * piks, 0, 15 * piks, 0);
+							paramsBtn.SetMargins(15 * pxPerDp, 0, 15 * pxPerDp, 0);
 							Button_IN.LayoutParameters = paramsBtn;
 							Button_OUT.LayoutParameters = paramsBtn;
 
@@ -1569,7 +1564,7 @@ namespace WorkTime.Fragments
 				{
 				}
 			});
-			handler4.PostDelayed(runn4, 1000);
+			handler.PostDelayed(runn, 1000);
 		}
 
 		public void ReInitCamScan()
@@ -1778,8 +1773,8 @@ namespace WorkTime.Fragments
 				StaticVoids.SpeakTextNow(OUTVoice);
 			}
 			UnicID = System.Guid.NewGuid().ToString();
-			SysDateTime checkDate = new System.DateTime(1900, 1, 1);
-			SysDateTime checkDateNetTime = new System.DateTime(1900, 1, 1);
+			DateTime checkDate = new System.DateTime(1900, 1, 1);
+			DateTime checkDateNetTime = new System.DateTime(1900, 1, 1);
 			if (App.GetExactTime)
 			{
 				checkDateNetTime = GetNetTime();
@@ -1832,7 +1827,7 @@ namespace WorkTime.Fragments
 					App.CurrentTimeNowUnix = (int)(App.CurrentTimeNow.ToUniversalTime().Subtract(new System.DateTime(1970, 1, 1)).TotalSeconds) + 78319;
 				}
 			}
-			byte[] decodedString = null;
+			byte[] photoBytes = null;
 			if (_UnicID != "nofoto" && App.GetPhoto)
 			{
 				try
@@ -1861,22 +1856,22 @@ namespace WorkTime.Fragments
 					options.InJustDecodeBounds = true;
 
 
-					int height2 = result.SourceHeight;
-					int width2 = result.SourceWidth;
-					int inSampleSize2 = 1;
-					if (height2 > realWidth || width2 > realHeight)
+					int height = result.SourceHeight;
+					int width = result.SourceWidth;
+					int inSampleSize = 1;
+					if (height > realWidth || width > realHeight)
 					{
-						if (width2 > height2)
+						if (width > height)
 						{
-							inSampleSize2 = height2 / realWidth;
+							inSampleSize = height / realWidth;
 						}
 						else
 						{
-							inSampleSize2 = width2 / realHeight;
+							inSampleSize = width / realHeight;
 						}
 					}
 
-					options.InSampleSize = inSampleSize2;
+					options.InSampleSize = inSampleSize;
 					options.InJustDecodeBounds = false;
 					Bitmap bitmap = BitmapFactory.DecodeByteArray(buffer, 0, buffer.Length, options);
 
@@ -1885,24 +1880,24 @@ namespace WorkTime.Fragments
 						Matrix matrix = new Matrix();
 						if (App.UseBackCamera)
 						{
-							int _DegreeOfRotation0 = 0;
-							int.TryParse(App.DegreeOfRotationBack, out _DegreeOfRotation0);
-							matrix.SetRotate(90 + _DegreeOfRotation0);
+							int _DegreeOfRotation = 0;
+							int.TryParse(App.DegreeOfRotationBack, out _DegreeOfRotation);
+							matrix.SetRotate(90 + _DegreeOfRotation);
 						}
 						else
 						{
-							int _DegreeOfRotation0 = 0;
-							int.TryParse(App.DegreeOfRotationFront, out _DegreeOfRotation0);
-							matrix.SetRotate(270 + _DegreeOfRotation0);
+							int _DegreeOfRotation = 0;
+							int.TryParse(App.DegreeOfRotationFront, out _DegreeOfRotation);
+							matrix.SetRotate(270 + _DegreeOfRotation);
 						}
 						bitmap = Bitmap.CreateBitmap(bitmap, 0, 0, bitmap.Width, bitmap.Height, matrix, true);
 					}
 					else if (degrees == 270)
 					{
 						Matrix matrix = new Matrix();
-						int _DegreeOfRotation0 = 0;
-						int.TryParse(App.DegreeOfRotationFront, out _DegreeOfRotation0);
-						matrix.SetRotate(180 + _DegreeOfRotation0);
+						int _DegreeOfRotation = 0;
+						int.TryParse(App.DegreeOfRotationFront, out _DegreeOfRotation);
+						matrix.SetRotate(180 + _DegreeOfRotation);
 						bitmap = Bitmap.CreateBitmap(bitmap, 0, 0, bitmap.Width, bitmap.Height, matrix, true);
 					}
 					else if (degrees == 180)
@@ -1910,22 +1905,22 @@ namespace WorkTime.Fragments
 						Matrix matrix = new Matrix();
 						if (App.UseBackCamera)
 						{
-							int _DegreeOfRotation0 = 0;
-							int.TryParse(App.DegreeOfRotationBack, out _DegreeOfRotation0);
-							matrix.SetRotate(270 + _DegreeOfRotation0);
+							int _DegreeOfRotation = 0;
+							int.TryParse(App.DegreeOfRotationBack, out _DegreeOfRotation);
+							matrix.SetRotate(270 + _DegreeOfRotation);
 						}
 						else
 						{
-							int _DegreeOfRotation0 = 0;
-							int.TryParse(App.DegreeOfRotationFront, out _DegreeOfRotation0);
-							matrix.SetRotate(90 + _DegreeOfRotation0);
+							int _DegreeOfRotation = 0;
+							int.TryParse(App.DegreeOfRotationFront, out _DegreeOfRotation);
+							matrix.SetRotate(90 + _DegreeOfRotation);
 						}
 						bitmap = Bitmap.CreateBitmap(bitmap, 0, 0, bitmap.Width, bitmap.Height, matrix, true);
 					}
 
 					MemoryStream stream = new MemoryStream();
 					bitmap.Compress(Bitmap.CompressFormat.Jpeg, App.PicQ, stream);
-					decodedString = stream.ToArray();
+					photoBytes = stream.ToArray();
 				}
 				catch (Exception ex)
 				{
@@ -1947,12 +1942,11 @@ namespace WorkTime.Fragments
 				{
 					_UserGroup = App.CurrentUser[1];
 				}
-				string winconn = String.Format("Data Source={0};Version=3;", App._fileBD.Path);
 				try
 				{
 					if (App.ThisStart)
 					{
-						using (var con = new SqliteConnection(winconn))
+						using (var con = new SqliteConnection(App.connectionString))
 						{
 							con.Open();
 							using (SqliteCommand cmd = con.CreateCommand())
@@ -1992,7 +1986,7 @@ namespace WorkTime.Fragments
 								cmd.Parameters.Add("@CurrentUserCode", System.Data.DbType.String).Value = _UserGroup;
 								cmd.Parameters.Add("@CurrentGPS", System.Data.DbType.String).Value = GPSPos;
 								cmd.Parameters.Add("@WhoTake", System.Data.DbType.String).Value = App.WhoTake;
-								cmd.Parameters.Add("@photo", System.Data.DbType.Binary).Value = decodedString;
+								cmd.Parameters.Add("@photo", System.Data.DbType.Binary).Value = photoBytes;
 								cmd.ExecuteNonQuery();
 							}
 							con.Close();
@@ -2012,7 +2006,7 @@ namespace WorkTime.Fragments
 									_df.Format(new Date(((App.CurrentTimeNowUnix - 78319) * 1000))),
 									App.ExactTime,
 									App.WhoTake,
-									decodedString,
+									photoBytes,
 									App.ThisStart,
 									_ChatID.Trim(),
 									GPSPos
@@ -2026,7 +2020,7 @@ namespace WorkTime.Fragments
 					}
 					else
 					{
-						using (var con = new SqliteConnection(winconn))
+						using (var con = new SqliteConnection(App.connectionString))
 						{
 							con.Open();
 							using (SqliteCommand cmd = con.CreateCommand())
@@ -2046,7 +2040,7 @@ namespace WorkTime.Fragments
 								cmd.Parameters.Add("@ExactTimeEnd", System.Data.DbType.Int64).Value = App.ExactTime;
 								cmd.Parameters.Add("@CurrentGPS", System.Data.DbType.String).Value = GPSPos;
 								cmd.Parameters.Add("@WhoTake", System.Data.DbType.String).Value = App.WhoTake;
-								cmd.Parameters.Add("@photo", System.Data.DbType.Binary).Value = decodedString;
+								cmd.Parameters.Add("@photo", System.Data.DbType.Binary).Value = photoBytes;
 								cmd.Parameters.Add("@UserName", System.Data.DbType.String).Value = App.CurrentUser[0];
 								cmd.ExecuteNonQuery();
 							}
@@ -2066,7 +2060,7 @@ namespace WorkTime.Fragments
 									_df.Format(new Date(((App.CurrentTimeNowUnix - 78319) * 1000))),
 									App.ExactTime,
 									App.WhoTake,
-									decodedString,
+									photoBytes,
 									App.ThisStart,
 									_ChatID.Trim(),
 									GPSPos
@@ -2123,10 +2117,10 @@ namespace WorkTime.Fragments
 			}
 		}
 
-		public static SysDateTime GetNetTime()
+		public static DateTime GetNetTime()
 		{
-			SysDateTime emptyDate = new System.DateTime(1900, 1, 1);
-			SysDateTime netTime = new System.DateTime(1900, 1, 1);
+			DateTime emptyDate = new System.DateTime(1900, 1, 1);
+			DateTime netTime = new System.DateTime(1900, 1, 1);
 			try
 			{
 				byte[] ntpData = new byte[48];
@@ -2150,7 +2144,7 @@ namespace WorkTime.Fragments
 					fractPart = 256 * fractPart + ntpData[40 + i];
 				}
 				ulong milliseconds = intPart * 1000 + fractPart * 1000 / 0x100000000UL;
-				SysDateTime utcTime = new System.DateTime(1900, 1, 1);
+				DateTime utcTime = new System.DateTime(1900, 1, 1);
 				utcTime += TimeSpan.FromTicks((long)milliseconds * 10000);
 				netTime = utcTime + System.TimeZone.CurrentTimeZone.GetUtcOffset(utcTime);
 			}
@@ -2185,7 +2179,7 @@ namespace WorkTime.Fragments
 					fractPart = 256 * fractPart + ntpData[40 + i];
 				}
 				ulong milliseconds = intPart * 1000 + fractPart * 1000 / 0x100000000UL;
-				SysDateTime utcTime = new System.DateTime(1900, 1, 1);
+				DateTime utcTime = new System.DateTime(1900, 1, 1);
 				utcTime += TimeSpan.FromTicks((long)milliseconds * 10000);
 				netTime = utcTime + System.TimeZone.CurrentTimeZone.GetUtcOffset(utcTime);
 			}
