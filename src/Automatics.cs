@@ -34,10 +34,10 @@ namespace WorkTime
             try
             {
                 PowerManager pm = (PowerManager)App.MainActivity.GetSystemService(global::Android.Content.Context.PowerService);
-                int state = (int)pm.Class.GetField("SCREEN_BRIGHT_WAKE_LOCK").GetInt(null);
-                int state2 = (int)pm.Class.GetField("FULL_WAKE_LOCK").GetInt(null);
-                int state3 = (int)pm.Class.GetField("ACQUIRE_CAUSES_WAKEUP").GetInt(null);
-                WakeLock wl = pm.NewWakeLock((WakeLockFlags)(state | state2 | state3), "ScreenWakeLock");
+                int screenBrightWakeLock = (int)pm.Class.GetField("SCREEN_BRIGHT_WAKE_LOCK").GetInt(null);
+                int fullWakeLock = (int)pm.Class.GetField("FULL_WAKE_LOCK").GetInt(null);
+                int acquireCausesWakeup = (int)pm.Class.GetField("ACQUIRE_CAUSES_WAKEUP").GetInt(null);
+                WakeLock wl = pm.NewWakeLock((WakeLockFlags)(screenBrightWakeLock | fullWakeLock | acquireCausesWakeup), "ScreenWakeLock");
                 wl.Acquire();
                 wl.Release();
             }

@@ -9,7 +9,6 @@ using MailKit;
 using MailKit.Net.Imap;
 using MailKit.Search;
 using MimeKit;
-using MailFolder = MailKit.IMailFolder;
 using Android.Content;
 using Android.Provider;
 using Android.Graphics.Drawables;
@@ -79,7 +78,7 @@ namespace WorkTime
                 }
             }
         }
-        internal static void CheckEmail(MailFolder inbox)
+        internal static void CheckEmail(IMailFolder inbox)
         {
             try
             {
@@ -87,8 +86,8 @@ namespace WorkTime
                 endDate = DateTime.MinValue;
                 toEmail = "";
                 string fromEmail = "";
-                BinarySearchQuery query1 = SearchQuery.DeliveredAfter(DateTime.Now.AddDays(-1)).And(SearchQuery.DeliveredBefore(DateTime.Now.AddDays(1))).And(SearchQuery.NotSeen);
-                var searchresult = inbox.Search(query1);
+                BinarySearchQuery query = SearchQuery.DeliveredAfter(DateTime.Now.AddDays(-1)).And(SearchQuery.DeliveredBefore(DateTime.Now.AddDays(1))).And(SearchQuery.NotSeen);
+                var searchresult = inbox.Search(query);
                 List<UniqueId> ResSearchList = new List<UniqueId>(searchresult);
                 ResSearchList.Reverse();
                 bool needsend = true;
@@ -109,16 +108,16 @@ namespace WorkTime
                     {
                         if (correctsubject & needsend)
                         {
-                            var b = SaveReport(startDate, endDate, false, "wasde3dr87flk", false);
+                            var report = SaveReport(startDate, endDate, false, "wasde3dr87flk", false);
                             string reportdescription = App.MainActivity.GetString(Resource.String.descemailreport) + " (" + App.DeviceName + "), " + App.MainActivity.GetString(Resource.String.periodtext) + " " + startDate.ToString("dd.MM.yyyy") + "-" + endDate.ToString("dd.MM.yyyy");
                             string filedescription = App.MainActivity.GetString(Resource.String.descemailfile);
                             string fileName = "WTR_" + $"{startDate:dd.MM.yyyy}" + "-" + $"{endDate:dd.MM.yyyy}" + ".xlsx";
                             string messageid = message.MessageId;
-                            if (b == null)
+                            if (report == null)
                             {
                                 filedescription = App.MainActivity.GetString(Resource.String.noinformation);
                             }
-                            SendEmail(b, messageid, toEmail, reportdescription, filedescription, fileName);
+                            SendEmail(report, messageid, toEmail, reportdescription, filedescription, fileName);
                             needsend = false;
                             
                         }
@@ -160,8 +159,8 @@ namespace WorkTime
             {
                 string date1 = splitsubject[0].Replace(" ","").Replace(",", ".").Trim();
                 int onlyday = 0;
-                bool real1 = int.TryParse(date1, out onlyday);
-                if (real1)
+                bool isNumber = int.TryParse(date1, out onlyday);
+                if (isNumber)
                 {
                     if (onlyday > 0 & onlyday < 32)
                     {
@@ -185,8 +184,8 @@ namespace WorkTime
                 string date1 = splitsubject[0].Replace(" ", "").Replace(",", ".").Trim();
                 string date2 = splitsubject[1].Replace(" ", "").Replace(",", ".").Trim();
                 int onlyday = 0;
-                bool real1 = int.TryParse(date1, out onlyday);
-                if (real1)
+                bool isNumber = int.TryParse(date1, out onlyday);
+                if (isNumber)
                 {
                     if (onlyday > 0 && onlyday < 32)
                     {
@@ -194,8 +193,8 @@ namespace WorkTime
                     }
                 }
                 onlyday = 0;
-                real1 = int.TryParse(date2, out onlyday);
-                if (real1)
+                isNumber = int.TryParse(date2, out onlyday);
+                if (isNumber)
                 {
                     if (onlyday > 0 && onlyday < 32)
                     {

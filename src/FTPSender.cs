@@ -35,49 +35,46 @@ namespace WorkTime
                 string pass = App.FTPpassword;
                 DateTime FirstDate;
                 DateTime SecondDate;
-                MemoryStream b = null;
-                var nameprefix = "";
+                MemoryStream report = null;
+                var fileName = "";
 
                 FirstDate = DateTime.Today.AddDays(-(DateTime.Today.Day - 1));
                 SecondDate = DateTime.Today;
                 if(App.FTPXMLFormat)
                 {
-                    System.Data.DataTable dt = new System.Data.DataTable();
                     HttpServer.WithPhoto = true;
-                    dt = HttpServer.MakeReport(FirstDate, SecondDate);
-                    string XMLXREports = HttpServer.DataTableToXML(dt);
+                    System.Data.DataTable dt = HttpServer.MakeReport(FirstDate, SecondDate);
+                    string xmlReport = HttpServer.DataTableToXML(dt);
 
-                    byte[] byteArray = Encoding.UTF8.GetBytes(XMLXREports);
-                    b = new MemoryStream(byteArray);
-                    if (b == null)
+                    byte[] byteArray = Encoding.UTF8.GetBytes(xmlReport);
+                    report = new MemoryStream(byteArray);
+                    if (report == null)
                     {
                         return;
                     }
                     else
                     {
-                        DateTime reportdate = DateTime.Now;
-                        string dates = reportdate.ToString("MM.yyyy");
+                        string dates = DateTime.Now.ToString("MM.yyyy");
                         if (App.NewDayFileFTP)
-                            nameprefix = DateTime.Now.ToString("dd.MM.yyyy") + "_" + App.DeviceName + "_" + App.RNDID + ".xml";
+                            fileName = DateTime.Now.ToString("dd.MM.yyyy") + "_" + App.DeviceName + "_" + App.RNDID + ".xml";
                         else
-                            nameprefix = dates + "_" + App.DeviceName + "_" + App.RNDID + ".xml";
+                            fileName = dates + "_" + App.DeviceName + "_" + App.RNDID + ".xml";
                     }
                 }
                 else 
                 {
-                    b = SaveReport(FirstDate, SecondDate, false, "wasde3dr87flk", false);
-                    if (b == null)
+                    report = SaveReport(FirstDate, SecondDate, false, "wasde3dr87flk", false);
+                    if (report == null)
                     {
                         return;
                     }
                     else
                     {
-                        DateTime reportdate = DateTime.Now;
-                        string dates = reportdate.ToString("MM.yyyy");
+                        string dates = DateTime.Now.ToString("MM.yyyy");
                         if (App.NewDayFileFTP)
-                            nameprefix = DateTime.Now.ToString("dd.MM.yyyy") + "_" + App.DeviceName + "_" + App.RNDID + ".xlsx";
+                            fileName = DateTime.Now.ToString("dd.MM.yyyy") + "_" + App.DeviceName + "_" + App.RNDID + ".xlsx";
                         else
-                            nameprefix = dates + "_" + App.DeviceName + "_" + App.RNDID + ".xlsx";
+                            fileName = dates + "_" + App.DeviceName + "_" + App.RNDID + ".xlsx";
                     }
                 }
                 if (App.FTPaddress != "" && App.FTPOrFolder == "1")
@@ -87,13 +84,13 @@ namespace WorkTime
                         App.FTPaddress = "ftp://" + App.FTPaddress;
                     }
                     var ftpurl = new Uri(App.FTPaddress);
-                    string host1 = ftpurl.Host;
+                    string host = ftpurl.Host;
                     var pathdir = ftpurl.AbsolutePath;
-                    using (var client = new FtpClient(host1, ftpurl.Port, user, pass))
+                    using (var client = new FtpClient(host, ftpurl.Port, user, pass))
                     {
                         client.Connect();
                         client.CreateDirectory(pathdir, true);
-                        client.Upload(b, pathdir + $"/{nameprefix}", FtpRemoteExists.Overwrite, true);
+                        client.Upload(report, pathdir + $"/{fileName}", FtpRemoteExists.Overwrite, true);
                     }
                     return;
                 }
@@ -101,7 +98,7 @@ namespace WorkTime
                 {
                     try
                     {
-                        SaveFileToNetworkFolder(b, nameprefix).Wait();
+                        SaveFileToNetworkFolder(report, fileName).Wait();
                     }
                     catch (Exception e)
                     {
@@ -123,11 +120,11 @@ namespace WorkTime
         public static bool DoesFtpDirectoryExist(string dirPath, string user, string pass)
         {
             var ftpurl = new Uri(dirPath);
-            string host1 = ftpurl.Host;
+            string host = ftpurl.Host;
             var pathdir = ftpurl.AbsolutePath;
             using (var client = new FtpClient())
             {
-                client.Host = host1;
+                client.Host = host;
                 client.Credentials = new System.Net.NetworkCredential(user, pass);
                 client.CreateDirectory(pathdir, true);
                 client.Disconnect();

@@ -63,8 +63,7 @@ namespace WorkTime
         {
             try
             {
-                string dbPath = "Data Source=" + App._fileBD.Path + ";Version=3;";
-                using (var connection = new SqliteConnection(dbPath))
+                using (var connection = new SqliteConnection(App.connectionString))
                 {
                     connection.Open();
                     using (var command = connection.CreateCommand())

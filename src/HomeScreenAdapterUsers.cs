@@ -54,7 +54,7 @@ namespace WorkTime
             TextView timestart = view.FindViewById<TextView>(Resource.Id.timestartcustomer);
             TextView timestop = view.FindViewById<TextView>(Resource.Id.timestopcustomer);
             TextView textGoTime = view.FindViewById<TextView>(Resource.Id.textGoTime);
-            ImageView GoNext = view.FindViewById<ImageView>(Resource.Id.printimage);
+            ImageView PhotoImage = view.FindViewById<ImageView>(Resource.Id.printimage);
             ImageView Customer = view.FindViewById<ImageView>(Resource.Id.Customer);
             RelativeLayout LayoutPhoto = view.FindViewById<RelativeLayout>(Resource.Id.layout_photo);
 
@@ -131,7 +131,7 @@ namespace WorkTime
                         {
                             Photo = BitmapFactory.DecodeByteArray(byteArrayPhoto, 0, byteArrayPhoto.Length);
                             byteArrayPhoto = null;
-                            GoNext.SetImageBitmap(Photo);
+                            PhotoImage.SetImageBitmap(Photo);
                             LayoutPhoto.Visibility = ViewStates.Visible;
                         }
                         catch (Exception ex)
@@ -145,25 +145,24 @@ namespace WorkTime
                         float dp = 1;
                         int pxPerDp = (int)TypedValue.ApplyDimension(ComplexUnitType.Dip, dp, App.MainActivity.Resources.DisplayMetrics);
                         LinearLayout Block = new LinearLayout(App.MainActivity);
-                        LinearLayout.LayoutParams layoutQty = new LinearLayout.LayoutParams(-1,-1,1f);
-                        Block.LayoutParameters = layoutQty;
-                        ImageView imagev = new ImageView(App.MainActivity);
-                        imagev.SetImageBitmap(Photo);
-                        int widhphoto = (App.MainDisplay.Height - 70);
-                        int heightphoto = (App.MainDisplay.Width - 70);
-                        double ssss = 1;
-                        if (widhphoto > heightphoto)
+                        LinearLayout.LayoutParams layoutParams = new LinearLayout.LayoutParams(-1,-1,1f);
+                        Block.LayoutParameters = layoutParams;
+                        ImageView imageView = new ImageView(App.MainActivity);
+                        imageView.SetImageBitmap(Photo);
+                        int maxHeight = (App.MainDisplay.Height - 70);
+                        int maxWidth = (App.MainDisplay.Width - 70);
+                        if (maxHeight > maxWidth)
                         {
-                            widhphoto = (App.MainDisplay.Height - 50);
-                            heightphoto = (App.MainDisplay.Width - 50);
-                            layoutQty = new LinearLayout.LayoutParams(heightphoto, (int)(heightphoto * ((double)Photo.Height / (double)Photo.Width)));
+                            maxHeight = (App.MainDisplay.Height - 50);
+                            maxWidth = (App.MainDisplay.Width - 50);
+                            layoutParams = new LinearLayout.LayoutParams(maxWidth, (int)(maxWidth * ((double)Photo.Height / Photo.Width)));
                         }
                         else
                         {
-                            layoutQty = new LinearLayout.LayoutParams((int)(widhphoto * ((double)Photo.Width / (double)Photo.Height)), widhphoto);
+                            layoutParams = new LinearLayout.LayoutParams((int)(maxHeight * ((double)Photo.Width / Photo.Height)), maxHeight);
                         }
-                        imagev.LayoutParameters = layoutQty;
-                        Block.AddView(imagev);
+                        imageView.LayoutParameters = layoutParams;
+                        Block.AddView(imageView);
                         var infoDialog = new Android.Support.V7.App.AlertDialog.Builder(App.MainActivity, Resource.Style.AlertDialogCustom)
                         .SetView(Block)
                         .Show();
