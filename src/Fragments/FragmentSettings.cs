@@ -339,9 +339,7 @@ namespace WorkTime.Fragments
         {
             App.tableItemsUsers.Clear();
 
-            string connectionString = string.Format("Data Source={0};Version=3;", App._fileBD.Path);
-
-            using (SqliteConnection dbConn = new SqliteConnection(connectionString))
+            using (SqliteConnection dbConn = new SqliteConnection(App.connectionString))
             {
                 dbConn.Open();
                 using (SqliteCommand dbCmd = dbConn.CreateCommand())
